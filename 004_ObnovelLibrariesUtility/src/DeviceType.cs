@@ -1,0 +1,13 @@
+namespace Obnovel.Libraries.Utility
+{
+    /// <summary>
+    /// Unknown comes first, so it is the default for unset values.
+    /// </summary>
+    public enum DeviceType
+    {
+        Unknown,         		
+        KESSV2,
+        KTAG,
+        ECM
+    }
+}

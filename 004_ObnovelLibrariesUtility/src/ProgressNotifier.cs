@@ -1,0 +1,12 @@
+namespace Obnovel.Libraries.Utility
+{
+    public delegate void ProgressEventHandler(object sender, ProgressEventArgs args);
+
+    /// <summary>
+    /// Implementers raise Progress to report advancement to subscribers.
+    /// </summary>
+    public interface IProgressNotifier
+    {
+        event ProgressEventHandler Progress;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Obnovel.Libraries.Utility
+{
+    /// <summary>
+    /// Unknown comes first, so it is the default for unset values.
+    /// </summary>
+    public enum SubscriptionType
+    {
+        Unknown,
+        RIV,
+        WEB
+    }
+}

@@ -1,0 +1,12 @@
+namespace Obnovel.PWG4.WS.Client.Models
+{
+    /// <summary>
+    /// Both file fields have no default and serialize as null when left unset.
+    /// </summary>
+    public class GetVRFileRequest
+    {
+        public string sn { get; set; }
+        public FileWS signFile { get; set; }
+        public FileWS idFile { get; set; }
+    }
+}
