@@ -1,3 +1,5 @@
+using Obnovel.Libraries.Utility.FileSystem;
+
 namespace Obnovel.Libraries.Utility
 {
     public delegate void ProgressEventHandler(object sender, ProgressEventArgs args);

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using System.Net.Http;
-using Obnovel.Libraries.UtilityLib.Util;
 using Obnovel.Libraries.APILib.Data;
 
 namespace Obnovel.Libraries.APILib
