@@ -1,5 +1,4 @@
 using Obnovel.Libraries.API.Exceptions;
-using Obnovel.Libraries.API.Models.Responses;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
