@@ -7,6 +7,8 @@ namespace DeviceCommunication
     {
         OPERATION_MODE_OBD,
         OPERATION_MODE_BOOT,
-        OPERATION_MODE_BENCH
+        OPERATION_MODE_BENCH,
+        PROGRAMMING,
+        VERIFY_PROGRAM
     }
 }

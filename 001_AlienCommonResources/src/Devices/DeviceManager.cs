@@ -219,7 +219,7 @@ namespace AlienCommonResources.Devices
 
                         if (!notExitExc)
                         {
-                            resultCode = tempDevice.ChangeSession(OSType.AOS);
+                            resultCode = tempDevice.ChangeSession(OSType.LAUNCH_APP);
                             AlienGlobals.WriteLog("ChangeSession (1) con resultCode: " + resultCode);
                             // Only error 28731 from ChangeSession triggers a recovery. Any other
                             // failure is left in resultCode and the loop retries.
@@ -257,7 +257,7 @@ namespace AlienCommonResources.Devices
                             // next outer attempt must confirm that AOS is ready.
                             resultCode = tempDevice.DeviceReset();
                             System.Threading.Thread.Sleep(1000);
-                            resultCode = tempDevice.ChangeSession(OSType.AOS);
+                            resultCode = tempDevice.ChangeSession(OSType.LAUNCH_APP);
                             AlienGlobals.WriteLog("ChangeSession (2) con resultCode: " + resultCode);
                         }
                         else if (presentState == PresentStates.NEED_BACK_MAIN_MENU)
@@ -1391,7 +1391,7 @@ namespace AlienCommonResources.Devices
 
                         if (i == 0)
                         {
-                            resultCode = i_device.ChangeSession(OSType.AOS);
+                            resultCode = i_device.ChangeSession(OSType.LAUNCH_APP);
                         }
 
                         if (resultCode.ResultCodeIsCorrect())
