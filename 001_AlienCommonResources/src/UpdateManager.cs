@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using DeviceCommunication.DeviceCommunication;
+using static DeviceCommunication.DeviceCommunication;
 using Obnovel.PWG4.WS.Client;
 using Obnovel.PWG4.WS.Client.Models;
 using Obnovel.PWG4.WS.Client.Objects;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using Ionic.Zip;
+using ZipFile = Ionic.Zip.ZipFile;
 
 namespace AlienCommonResources
 {

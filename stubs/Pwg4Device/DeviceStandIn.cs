@@ -67,7 +67,7 @@ namespace Pwg4Device
                 while (true)
                 {
                     TcpClient client;
-                    try { client = m_listener.AcceptTcpClient(); } catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { return; }
+                    try { client = m_listener.AcceptTcpClient(); } catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException) { return; }
                     Background(() => Serve(client));
                 }
             });

@@ -429,7 +429,7 @@ namespace AlienCommonResources.Devices
         /// <param name="tempDevice">Alien device</param>  
         public AlienGlobals.DeviceActivationStates CheckState(AlienDevice tempDevice)
         {
-            Obnovel.PWG4.WS.Client.Enumerators.DeviceActivationStates deviceState = Obnovel.PWG4.WS.Client.Enumerators.DeviceActivationStates.NOT_ACTIVATED;
+            Obnovel.PWG4.WS.Client.Enumerators.DeviceActivationStates deviceState = Obnovel.PWG4.WS.Client.Enumerators.DeviceActivationStates.NOT_REG_NOT_ACT;
             // A return code of 0 means the server answered. The library enum is then cast by its
             // numeric value, so both enums must keep the same order of values.
             int test = tempDevice.GetDeviceActivationStatus(ref deviceState);

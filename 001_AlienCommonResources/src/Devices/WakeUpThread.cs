@@ -28,6 +28,7 @@ namespace AlienCommonResources.Devices
         public void SetSeedKeyPresent(Boolean SeedKeyPres)
         {
             this.SeedKeyPresent = SeedKeyPres;
+            this.Timeout = 0;
         }
 
         public void SetTemperaturePresent(Boolean TemperaturePres)
@@ -46,8 +47,8 @@ namespace AlienCommonResources.Devices
                 {
                     this.Timeout++;
                     AlienGlobals.DeviceManager.device.ServerExchangeWait();
-                    // Timeout is never reset, so the exchange clears itself after 60 passes, about
-                    // 30 s plus call time.
+                    // Timeout restarts with each exchange, which clears itself after 60 passes,
+                    // about 30 s plus call time.
                     if (this.Timeout == 60)
                         this.SeedKeyPresent = false;
                 }
