@@ -111,12 +111,8 @@ namespace AlienCommonResources.Devices
         /// <summary>Whether the firmware version is at least the one given (146 means 1.46).</summary>
         public bool CheckFMWVersionBeforeSendingCommand(int i_version) => VersionNumber(FMWVersionForUpdates) >= i_version;
 
-        /// <summary>"01.46.00" gives 146.</summary>
-        private static int VersionNumber(string i_version)
-        {
-            string[] parts = (i_version ?? "").Split('.');
-            return parts.Length >= 2 && int.TryParse(parts[0], out int major) && int.TryParse(parts[1], out int minor) ? major * 100 + minor : 0;
-        }
+        /// <summary>Major and minor: "01.46.00" gives 146.</summary>
+        private static int VersionNumber(string i_version) => AlienGlobals.ConvertVersionToCheckDownload(i_version) / 100;
 
         #endregion
 
