@@ -1,8 +1,10 @@
 using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Navigation;
 using AlienCommonResources;
 using AlienCommonResources.BackgroundServices;
@@ -24,6 +26,11 @@ namespace AlienProgramming
         private Window m_dialog;
         private TextBlock m_dialogText;
         private ProgressBar m_dialogBar;
+        private StackPanel m_placeholder;
+        private TextBlock m_deviceText;
+        private ProgressBar m_deviceBar;
+        /// <summary>1 while a device is connecting and registering.</summary>
+        private int m_connecting;
 
         protected override void OnStartup(StartupEventArgs e)
         {
@@ -40,7 +47,13 @@ namespace AlienProgramming
             if (settings.IsLangSupported(language)) AlienGlobals.Language = language;
             settings.ReadAllColumnsVisibility();
 
-            m_main = new NavigationWindow { Title = "Alien", ShowsNavigationUI = false, Width = 960, Height = 540, Content = new TextBlock { Text = "..." } };
+            // The placeholder is the device panel: the device manager's connection text and progress.
+            m_deviceText = new TextBlock { Text = "...", Margin = new Thickness(10) };
+            m_deviceBar = new ProgressBar { Height = 16, Margin = new Thickness(10) };
+            m_placeholder = new StackPanel();
+            m_placeholder.Children.Add(m_deviceText);
+            m_placeholder.Children.Add(m_deviceBar);
+            m_main = new NavigationWindow { Title = "Alien", ShowsNavigationUI = false, Width = 960, Height = 540, Content = m_placeholder };
             MainWindow = m_main;
             m_main.Show();
             if (e.Args.Length > 0)
@@ -59,17 +72,44 @@ namespace AlienProgramming
             new ConnectionTestService().InitializeService();
         }
 
+        /// <summary>WakeUpThread is a foreground thread: ending the device's session lets the process end.</summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            AlienGlobals.DeviceManager?.Terminate();
+            base.OnExit(e);
+        }
+
         private void DeviceChanged(object sender, ConnectDeviceEventArgs e)
         {
-            if (e.Action == ConnectDeviceAction.Connect)
+            switch (e.Action)
             {
-                // Connecting waits on the long-operation helper, so it runs off the UI thread.
-                Task.Run(ConnectAndRegister);
-            }
-            else if (e.Action == ConnectDeviceAction.Disconnect)
-            {
-                AlienGlobals.DeviceManager.UnregisterDevice(AlienGlobals.DeviceManager.device);
-                Dispatcher.Invoke(() => m_main.Navigate(new TextBlock { Text = "..." }));
+                case ConnectDeviceAction.Connect:
+                    // Every USB change raises Connect while one device is listed: it is ignored
+                    // while a device is connecting or registered. Connecting waits on the
+                    // long-operation helper, so it runs off the UI thread.
+                    if (AlienGlobals.DeviceManager.device == null && Interlocked.CompareExchange(ref m_connecting, 1, 0) == 0)
+                    {
+                        Task.Run(ConnectAndRegister);
+                    }
+                    break;
+                case ConnectDeviceAction.Disconnect:
+                    // A running CE test is stopped as its Stop button stops it before the page is left.
+                    Dispatcher.Invoke(() =>
+                    {
+                        if (m_main.Content is TestCEPage page && page.button_Stop.IsEnabled) page.button_Stop.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                    });
+                    AlienGlobals.DeviceManager.UnregisterDevice(AlienGlobals.DeviceManager.device);
+                    Dispatcher.Invoke(() => m_main.Navigate(m_placeholder));
+                    break;
+                case ConnectDeviceAction.CreateProgressBar:
+                    Dispatcher.Invoke(() => (m_deviceBar.Minimum, m_deviceBar.Maximum, m_deviceBar.Value) = (e.Minimum, e.Maximum, e.Value));
+                    break;
+                case ConnectDeviceAction.UpdateProgressBar:
+                    Dispatcher.Invoke(() => m_deviceBar.Value = e.Value);
+                    break;
+                case ConnectDeviceAction.UpdateText:
+                    Dispatcher.Invoke(() => m_deviceText.Text = e.Text);
+                    break;
             }
         }
 
@@ -77,11 +117,23 @@ namespace AlienProgramming
         {
             DeviceManager manager = AlienGlobals.DeviceManager;
             AlienDevice device = null;
-            if (manager.ConnectDevice(CommunicationType.USB, ref device).ResultCodeIsCorrect() && device != null
-                && manager.StartAOS(device).ResultCodeIsCorrect()
-                && manager.RegisterDevice(device).ResultCodeIsCorrect() && manager.device != null)
+            try
             {
-                Dispatcher.Invoke(() => m_main.Navigate(new TestCEPage()));
+                if (manager.ConnectDevice(CommunicationType.USB, ref device).ResultCodeIsCorrect() && device != null
+                    && manager.StartAOS(device).ResultCodeIsCorrect()
+                    && manager.RegisterDevice(device).ResultCodeIsCorrect() && manager.device != null)
+                {
+                    Dispatcher.Invoke(() => m_main.Navigate(new TestCEPage()));
+                }
+                else
+                {
+                    // The session is closed so that the next plug-in can connect again.
+                    device?.Terminate(true);
+                }
+            }
+            finally
+            {
+                m_connecting = 0;
             }
         }
 
@@ -91,7 +143,7 @@ namespace AlienProgramming
             switch (e.Action)
             {
                 case LongOperationAction.Show:
-                    m_dialog?.Close();
+                    CloseDialog();
                     m_dialogText = new TextBlock { Text = e.Text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(10) };
                     m_dialogBar = new ProgressBar { Height = 16, Margin = new Thickness(10), IsIndeterminate = e.Indeterminate, Maximum = e.Maximum, Value = e.Value };
                     var ok = new Button { Content = "OK", Width = 80, Margin = new Thickness(10) };
@@ -100,6 +152,15 @@ namespace AlienProgramming
                     panel.Children.Add(m_dialogText);
                     panel.Children.Add(e.Mode == LongOperationHelper.PROGRESSBAR ? m_dialogBar : ok);
                     m_dialog = new Window { Owner = m_main, Content = panel, Width = 420, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+                    // The close box answers the helper as OK does; a dialog the helper closes itself is no longer m_dialog.
+                    m_dialog.Closed += (s, a) =>
+                    {
+                        if (s == m_dialog)
+                        {
+                            m_dialog = null;
+                            AlienGlobals.longOperationHelper.Click();
+                        }
+                    };
                     m_dialog.Show();
                     break;
                 case LongOperationAction.UpdateText:
@@ -109,10 +170,16 @@ namespace AlienProgramming
                     if (m_dialogBar != null) m_dialogBar.Value = e.Value;
                     break;
                 case LongOperationAction.Close:
-                    m_dialog?.Close();
-                    m_dialog = null;
+                    CloseDialog();
                     break;
             }
+        }
+
+        private void CloseDialog()
+        {
+            Window dialog = m_dialog;
+            m_dialog = null;
+            dialog?.Close();
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using AlienCommonResources;
@@ -247,6 +248,28 @@ namespace Alien.Tests.Common
             {
                 Device.Terminate(false);
                 AlienGlobals.TemperatureUpdated -= onTemperature;
+                AlienGlobals.DeviceManager = null;
+            }
+        }
+
+        [Fact]
+        public void TerminatingTheManagerOnExitEndsThePollingThreadAndTheSession()
+        {
+            var manager = new DeviceManager();
+            AlienGlobals.DeviceManager = manager;
+            typeof(DeviceManager).GetProperty(nameof(DeviceManager.device)).SetValue(manager, Device);
+            try
+            {
+                Device.OnRegistration();
+                object poller = typeof(AlienDevice).GetField("m_wakeUpThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device);
+                var thread = (Thread)typeof(WakeUpThread).GetField("T", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poller);
+                manager.Terminate();
+                Assert.False(thread.IsAlive);
+                float temperature = 0;
+                Assert.False(Device.GetTemperature(ref temperature).ResultCodeIsCorrect());
+            }
+            finally
+            {
                 AlienGlobals.DeviceManager = null;
             }
         }
