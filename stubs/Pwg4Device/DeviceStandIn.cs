@@ -222,6 +222,8 @@ namespace Pwg4Device
                     (s.StartedProtocol, s.EcuConnected) = (r.ReadInt32(), r.ReadBoolean());
                     s.OperationId = Guid.NewGuid().ToString("N");
                     s.Logs[s.OperationId + ".log"] = Encoding.UTF8.GetBytes($"protocol {s.StartedProtocol} ({s.ProtocolName}) started\n");
+                    // With the ECU connected, the device asks the software for a seed-and-key exchange.
+                    if (s.EcuConnected) RequestSeedKey(Random.Shared.Next(), Encoding.UTF8.GetBytes($"protocol {s.StartedProtocol} ({s.ProtocolName}) on the ECU"));
                     return 0;
                 case DeviceCommand.SetCommand: return SetCommand(r.ReadUInt32(), r.ReadInt32());
                 case DeviceCommand.GetStatus: w.Write(s.Status.Type); w.Write(s.Status.Param1); return 0;

@@ -253,6 +253,23 @@ namespace Alien.Tests.Common
         }
 
         [Fact]
+        public void AStartedProtocolAsksForASeedAndKeyExchangeThatTheServiceAnswers()
+        {
+            var messages = new List<uint>();
+            Device.ECUProcessChanged += (s, e) => messages.Add(e.messageType);
+            Ok(Device.ImportProtocol(new byte[] { 0x0B }, "obd.prt"));
+            Ok(Device.StartProtocol(1));
+            var (random, message) = m_suite.Device.State.SeedKeyRequest.Value;
+            Ok(Device.WaitMessageToSW());
+            Assert.Contains(AlienDevice.MESSAGE_SEED_KEY, messages);
+            Ok(Device.ServerExchangeWait());
+            byte[] expected = null;
+            new SeedAndKeyClient(m_suite.Ws.Url).GetSeedAndKey(new SeedAndKeyRequest { SerialNumber = WsFixture.Serial, RandomNumber = random,
+                Signature = WsFixture.Sign(), InMessage = new FileWS { Data = message } }, ref expected);
+            Assert.Equal(expected, m_suite.Device.State.SeedKeyAnswer);
+        }
+
+        [Fact]
         public void TerminatingTheManagerOnExitEndsThePollingThreadAndTheSession()
         {
             var manager = new DeviceManager();
