@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using System.Runtime.InteropServices;
 
 namespace AlienCommonResources
 {
@@ -11,6 +12,16 @@ namespace AlienCommonResources
     /// </summary>
     public class AlienDB
     {
+        /// <summary>
+        /// System.Data.SQLite imports "e_sqlite3"; the SQLite shipped is SQLite3 Multiple Ciphers
+        /// ("sqlite3mc"), whose sqlite3_key encrypts, so the Password key works.
+        /// </summary>
+        static AlienDB()
+        {
+            NativeLibrary.SetDllImportResolver(typeof(SQLiteConnection).Assembly,
+                (name, assembly, path) => name == "e_sqlite3" ? NativeLibrary.Load("sqlite3mc", assembly, path) : IntPtr.Zero);
+        }
+
         private string GetConnectionString(string i_fileName,string password)
         {
             if (i_fileName == null)

@@ -124,7 +124,7 @@ namespace AlienCommonResources
                 // A server's answer (mode 4) with a transmit time.
                 return reply.Length >= 48 && (reply[0] & 0x07) == 4 && BitConverter.ToUInt32(reply, 40) != 0;
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is FormatException)
             {
                 return false;
             }
@@ -140,7 +140,7 @@ namespace AlienCommonResources
                 using HttpResponseMessage response = client.PostAsync($"{url.TrimEnd('/')}/{entryPoint}", null).GetAwaiter().GetResult();
                 status.Status = response.IsSuccessStatusCode ? PeerStatus.Up : PeerStatus.Down;
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is UriFormatException)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is UriFormatException || e is InvalidOperationException)
             {
                 status.Status = PeerStatus.Down;
             }

@@ -350,6 +350,8 @@ namespace DeviceCommunication
                 m_comm.ReadBuffer(200, ref count, ref chunk);
                 Array.Copy(chunk, 0, data, received, (int)count);
                 received += (int)count;
+                // The timeout counts silence: each byte that arrives restarts it.
+                if (count > 0) deadline = DateTime.UtcNow + ReplyTimeout;
             }
             return data;
         }

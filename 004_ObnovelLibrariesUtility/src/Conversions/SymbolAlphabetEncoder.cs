@@ -72,6 +72,7 @@ namespace Obnovel.Libraries.Utility.Conversions
                 throw new InvalidOperationException("The string cannot be decoded: the alphabet is not invertible.");
             }
             long ret = 0;
+            long weight = 1;
             for (int i = 0; i < i_encodedString.Length; i++)
             {
                 // Iterate from the last symbol to the first one.
@@ -82,9 +83,10 @@ namespace Obnovel.Libraries.Utility.Conversions
                     throw new InvalidOperationException($"The string '{i_encodedString}' contains the symbol '{currChar}' which does not appear in the provided alphabet.");
                 }
                 int currIntVal = this.m_symbols.ToList().FindIndex(s=>s==currChar);
-                // Position i from the right weighs AlphabetSize^i: "bc" is 2 + 1*3 = 5. An empty
-                // string decodes to 0.
-                ret += currIntVal * (long)Math.Pow(this.AlphabetSize, i);
+                // Position i from the right weighs AlphabetSize^i, an integer power: "bc" is
+                // 2 + 1*3 = 5. An empty string decodes to 0.
+                ret += currIntVal * weight;
+                weight *= this.AlphabetSize;
             }
             return ret;
         }

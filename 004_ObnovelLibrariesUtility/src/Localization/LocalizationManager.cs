@@ -9,10 +9,11 @@ namespace Obnovel.Libraries.Utility.Localization {
         /// <summary>
         /// Keys match exactly, but culture codes match regardless of case. If nothing matches, this
         /// returns a visible marker string instead of null, so untranslated keys show up in the UI.
+        /// A culture loaded again, or a key two sources share, answers the first match.
         /// </summary>
         public string GetText(string i_key, string i_cultureCode) {
             LocalizedString fetchedLocalizedString =
-                m_localizedStrings.Where(ls => ls.Key == i_key && ls.Culture.Name.ToLower() == i_cultureCode.ToLower()).SingleOrDefault();
+                m_localizedStrings.Where(ls => ls.Key == i_key && ls.Culture.Name.ToLower() == i_cultureCode.ToLower()).FirstOrDefault();
             if (fetchedLocalizedString != null) {
                 // We found a localized string
                 return fetchedLocalizedString.Text;

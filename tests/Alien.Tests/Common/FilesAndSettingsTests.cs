@@ -148,7 +148,22 @@ namespace Alien.Tests.Common
             Assert.True(db.isDBOpen());
             db.CloseAndDispose();
 
-            Assert.False(new AlienDB().Open(Path.Combine(m_dir, "b.db"), "secret"));
+            var secured = new AlienDB();
+            Assert.True(secured.Open(Path.Combine(m_dir, "b.db"), "secret"));
+            Assert.True(secured.executeStatement("CREATE TABLE s (n INTEGER)"));
+            secured.CloseAndDispose();
+            Assert.DoesNotContain("CREATE TABLE", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(m_dir, "b.db"))));
+            foreach (string password in new[] { "wrong", null })
+            {
+                var refused = new AlienDB();
+                refused.Open(Path.Combine(m_dir, "b.db"), password);
+                Assert.False(refused.executeStatement("INSERT INTO s VALUES (1)"));
+                refused.CloseAndDispose();
+            }
+            var opened = new AlienDB();
+            Assert.True(opened.Open(Path.Combine(m_dir, "b.db"), "secret"));
+            Assert.Equal(0, opened.queryExecuteScalar("SELECT COUNT(*) FROM s"));
+            opened.CloseAndDispose();
             Assert.False(new AlienDB().Open(null, null));
         }
 

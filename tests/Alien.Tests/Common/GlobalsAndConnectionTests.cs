@@ -92,6 +92,15 @@ namespace Alien.Tests.Common
         }
 
         [Fact]
+        public void ConnectionChecksAnswerDownForAddressesTheyCannotUse()
+        {
+            Assert.Equal(PeerStatus.Down, AlienGlobals.GetPeerConnectionStatus("peer01", AlienGlobals.CONN_STATUS_ENTRY_POINT).Status);
+            Assert.Equal(PeerStatus.Down, AlienGlobals.GetPeerConnectionStatus("127.0.0.1:5080", AlienGlobals.CONN_STATUS_ENTRY_POINT).Status);
+            Environment.SetEnvironmentVariable("ALIEN_NTP_SERVER", "127.0.0.1:ntp");
+            Assert.False(AlienGlobals.GetNetworkTime("pool.ntp.org").Result);
+        }
+
+        [Fact]
         public void TextsMessagesAndConversions()
         {
             Assert.Equal("Downloading {0}...", AlienGlobals.GetTranslation("IDS_DOWNLOADING_FILE"));

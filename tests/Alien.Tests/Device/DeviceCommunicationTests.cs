@@ -282,5 +282,27 @@ namespace Alien.Tests.Device
             Assert.Equal(expected, device.DeviceConnect(0).m_number);
             listener.Stop();
         }
+
+        [Fact]
+        public void AReplyThatKeepsArrivingOutlastsTheTimeout()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                using var client = listener.AcceptTcpClient();
+                client.GetStream().ReadExactly(new byte[DeviceProtocol.RequestHeaderSize]);
+                foreach (byte b in DeviceProtocol.Reply(DeviceProtocol.KindResponse, 0, new byte[16]))
+                {
+                    client.GetStream().WriteByte(b);
+                    System.Threading.Thread.Sleep(100);
+                }
+            }) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable("PWG4_WIFI_ADDRESS", listener.LocalEndpoint.ToString());
+            var device = new Comm { ReplyTimeout = TimeSpan.FromSeconds(1) };
+            Ok(device.DeviceInitializeCommunication(new WIFICommunication("x")));
+            Ok(device.DeviceConnect(0));
+            listener.Stop();
+        }
     }
 }

@@ -44,6 +44,17 @@ namespace Alien.Tests.Libraries
         }
 
         [Fact]
+        public void ACultureLoadedAgainOrAKeyTwoSourcesShareAnswersTheFirstMatch()
+        {
+            var manager = new LocalizationManager();
+            manager.RegisterLocalizationSource(new XmlLocalizationSource(Folder(("it.xml", "<LanguageFile><String key=\"yes\">Sì</String></LanguageFile>"))));
+            manager.RegisterLocalizationSource(new XmlLocalizationSource(Folder(("it.xml", "<LanguageFile><String key=\"yes\">Certo</String></LanguageFile>"))));
+            manager.Load("it");
+            manager.Load("it");
+            Assert.Equal("Sì", manager.GetText("yes", "it"));
+        }
+
+        [Fact]
         public void NamedFilesAreReadAndMalformedOnesRejected()
         {
             string dir = Folder(("strings.it.xml", "<LanguageFile><String key=\"yes\">Sì</String></LanguageFile>"),
@@ -122,6 +133,14 @@ namespace Alien.Tests.Libraries
             Assert.Equal("E10", dates.Encode(new DateTime(2020, 1, 1, 1, 0, 0, 500)));
             Assert.Equal(new DateTime(2021, 6, 15, 8, 30, 0), dates.Decode(dates.Encode(new DateTime(2021, 6, 15, 8, 30, 0), 10)));
             Assert.Equal(new DateTime(2019, 11, 17, 0, 1, 0), new SymbolAlphabetDateTimeEncoder("01").Decode("111100"));
+        }
+
+        [Fact]
+        public void DecodeInvertsEncodeOverTheWholeLongRange()
+        {
+            var encoder = new SymbolAlphabetEncoder("abc");
+            Assert.Equal(4000000000000000123L, encoder.Decode(encoder.Encode(4000000000000000123L)));
+            Assert.Equal(long.MaxValue, encoder.Decode(encoder.Encode(long.MaxValue, 60)));
         }
 
         [Fact]
