@@ -221,28 +221,41 @@ namespace Alien.Tests.Common
             Assert.False(Device.ExportCompressAndSendLogFile("missing.log", false));
         }
 
-        [Fact]
-        public void WakeUpThreadRaisesTemperatureAndAnswersSeedAndKey()
+        /// <summary>RegisterDevice (WPF, followed) ends by making the device current and registering it.</summary>
+        private DeviceManager ManagerWithRegisteredDevice()
         {
             var manager = new DeviceManager();
             AlienGlobals.DeviceManager = manager;
-            // RegisterDevice (WPF, followed) ends by making the device current and registering it.
             typeof(DeviceManager).GetProperty(nameof(DeviceManager.device)).SetValue(manager, Device);
+            Device.OnRegistration();
+            return manager;
+        }
+
+        /// <summary>What the service answers to the device's seed-and-key request.</summary>
+        private byte[] ServiceSeedKeyAnswer(int random, byte[] message)
+        {
+            byte[] answer = null;
+            new SeedAndKeyClient(m_suite.Ws.Url).GetSeedAndKey(new SeedAndKeyRequest { SerialNumber = WsFixture.Serial, RandomNumber = random,
+                Signature = WsFixture.Sign(), InMessage = new FileWS { Data = message } }, ref answer);
+            return answer;
+        }
+
+        [Fact]
+        public void WakeUpThreadRaisesTemperatureAndAnswersSeedAndKey()
+        {
+            ManagerWithRegisteredDevice();
             var temperatures = new ConcurrentQueue<float>();
             EventHandler<TemperatureChanged> onTemperature = (s, e) => temperatures.Enqueue(e.Temperature);
             AlienGlobals.TemperatureUpdated += onTemperature;
             try
             {
-                Device.OnRegistration();
                 Device.HasToGetTemperature(true);
                 Assert.True(Until(() => temperatures.Contains(36.5f)));
 
-                byte[] message = { 4, 2 }, expected = null;
-                new SeedAndKeyClient(m_suite.Ws.Url).GetSeedAndKey(new SeedAndKeyRequest { SerialNumber = WsFixture.Serial, RandomNumber = 99,
-                    Signature = WsFixture.Sign(), InMessage = new FileWS { Data = message } }, ref expected);
+                byte[] message = { 4, 2 };
                 m_suite.Device.Device.RequestSeedKey(99, message);
                 Assert.True(Until(() => m_suite.Device.State.SeedKeyAnswer != null));
-                Assert.Equal(expected, m_suite.Device.State.SeedKeyAnswer);
+                Assert.Equal(ServiceSeedKeyAnswer(99, message), m_suite.Device.State.SeedKeyAnswer);
             }
             finally
             {
@@ -263,21 +276,15 @@ namespace Alien.Tests.Common
             Ok(Device.WaitMessageToSW());
             Assert.Contains(AlienDevice.MESSAGE_SEED_KEY, messages);
             Ok(Device.ServerExchangeWait());
-            byte[] expected = null;
-            new SeedAndKeyClient(m_suite.Ws.Url).GetSeedAndKey(new SeedAndKeyRequest { SerialNumber = WsFixture.Serial, RandomNumber = random,
-                Signature = WsFixture.Sign(), InMessage = new FileWS { Data = message } }, ref expected);
-            Assert.Equal(expected, m_suite.Device.State.SeedKeyAnswer);
+            Assert.Equal(ServiceSeedKeyAnswer(random, message), m_suite.Device.State.SeedKeyAnswer);
         }
 
         [Fact]
         public void TerminatingTheManagerOnExitEndsThePollingThreadAndTheSession()
         {
-            var manager = new DeviceManager();
-            AlienGlobals.DeviceManager = manager;
-            typeof(DeviceManager).GetProperty(nameof(DeviceManager.device)).SetValue(manager, Device);
+            DeviceManager manager = ManagerWithRegisteredDevice();
             try
             {
-                Device.OnRegistration();
                 object poller = typeof(AlienDevice).GetField("m_wakeUpThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device);
                 var thread = (Thread)typeof(WakeUpThread).GetField("T", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poller);
                 manager.Terminate();
