@@ -87,22 +87,23 @@ namespace AlienCommonResources
         public void CloseAndDispose()
         {
             this.CloseReader();
-            if(Connection != null && Connection.State == ConnectionState.Open)
+            if(Connection != null)
             {
                 Connection.Close();
-                // A connection in any state other than Open is neither closed nor disposed here.
+                // A connection in any state is disposed, and Open makes a new one.
                 Connection.Dispose();
+                Connection = null;
             }
         }
         public bool isDBOpen()
         {
-            // Throws NullReferenceException if Open was never called.
-            return Connection.State == ConnectionState.Open;
+            // False when Open was never called or the connection was disposed.
+            return Connection != null && Connection.State == ConnectionState.Open;
         }
 
         public int queryExecuteScalar(String Query)
         {
-            var cmd = Connection.CreateCommand();
+            using var cmd = Connection.CreateCommand();
             cmd.CommandText = Query;
             // ExecuteScalar returns null for no rows, which Convert.ToInt32 turns into 0.
             return Convert.ToInt32(cmd.ExecuteScalar());
@@ -200,7 +201,7 @@ namespace AlienCommonResources
 
         public bool executeStatement(String Statement, params SQLiteParameter[] i_parameters)
         {
-            var statement = Connection.CreateCommand();
+            using var statement = Connection.CreateCommand();
             statement.CommandType = CommandType.Text;
             statement.CommandText = Statement;
             // Values go in as parameters, which keeps them out of the SQL text.

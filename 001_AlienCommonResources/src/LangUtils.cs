@@ -18,6 +18,9 @@ namespace AlienCommonResources
         
         public string JsonConfPath { get;} = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SystemData.json");
 
+        /// <summary>The language dictionary this class merged last, replaced by the next one.</summary>
+        private static ResourceDictionary s_languageDictionary;
+
         public string GetCurrentCultureNameJSon()
         {
 
@@ -40,16 +43,17 @@ namespace AlienCommonResources
         private void SetLanguageResourceDictionary(string inFile)
         {
 
-            // This relative check resolves against the working directory while the loaded path
-            // below uses the assembly folder, so both must hold the same Lang folder.
-            if (File.Exists(Path.Combine("Lang", inFile)))
+            // The check and the loaded path both use the Lang folder next to the assembly.
+            string baseDir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            if (File.Exists(Path.Combine(baseDir, "Lang", inFile)))
             {
                 ResourceDictionary dict = new ResourceDictionary();
-                string baseDir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 dict.Source = new Uri(Path.Combine(baseDir, "Lang", inFile));
-                // Each call adds another merged dictionary and never removes the old one; WPF
-                // resolves keys from the last added dictionary first, so the newest language wins.
+                // The previous language's dictionary is removed, so its keys do not show through
+                // where the new language lacks them.
+                Application.Current.Resources.MergedDictionaries.Remove(s_languageDictionary);
                 Application.Current.Resources.MergedDictionaries.Add(dict);
+                s_languageDictionary = dict;
             }
             else
             {

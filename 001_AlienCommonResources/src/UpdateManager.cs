@@ -631,6 +631,8 @@ namespace AlienCommonResources
                                 }
                             }
                             if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.UpdateProgressBar(nRet++);
+                            // The first file that fails ends the download with its code.
+                            if (lRet != 0) break;
                         }
 
                         if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.Close();
@@ -640,6 +642,7 @@ namespace AlienCommonResources
             catch (Exception ex)
             {
                 lRet = -9998;
+                if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.Close();
             }
             return lRet;
         }

@@ -143,6 +143,7 @@ namespace AlienCommonResources
                     }
                 }
                 zip.Save();
+                zip.Dispose();
             }
         }
         private static string GetOldestFileNameInZip(ZipFile zip)

@@ -22,8 +22,9 @@ namespace AlienCommonResources.BackgroundServices
             AlienGlobals.ConnectionWorker.DoWork += worker_DoWork;
             AlienGlobals.ConnectionWorker.RunWorkerCompleted += worker_RunWorkerCompleted;
 
-            // The first test runs immediately, then one runs every 30 s.
-            m_timer = new Timer(AlienGlobals.ConnectionWorker.RunWorkerAsync, null, TimeSpan.Zero, TimeSpan.FromSeconds(30));
+            // The first test runs immediately, then one runs every 30 s; a tick that comes while a
+            // test still runs is skipped.
+            m_timer = new Timer(state => { if (!AlienGlobals.ConnectionWorker.IsBusy) AlienGlobals.ConnectionWorker.RunWorkerAsync(state); }, null, TimeSpan.Zero, TimeSpan.FromSeconds(30));
         }
 
         private void worker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)

@@ -205,16 +205,16 @@ namespace AlienCommonResources.Devices {
         string field = GetField(key);
         if (key == FILEINFO_NOTES) {
           // The recognition state is taken from the fourth character of the notes field. Values
-          // other than '0', '1' and '2' add no line.
+          // other than '0', '1' and '2', and notes shorter than four characters, add no line.
           char[] Notes = field.ToCharArray();
           if (Notes.Length != 0 && Notes != null) {
-            if (Notes[3] == '0') {
+            if (Notes.ElementAtOrDefault(3) == '0') {
               Table += "Riconosciuto: Non gestito" + "\r\n";
             }
-            if (Notes[3] == '1') {
+            if (Notes.ElementAtOrDefault(3) == '1') {
               Table += "Riconosciuto: Riconosciuto" + "\r\n";
             }
-            if (Notes[3] == '2') {
+            if (Notes.ElementAtOrDefault(3) == '2') {
               Table += "Riconosciuto: Non Riconosciuto" + "\r\n";
             }
           } else {
@@ -244,13 +244,13 @@ namespace AlienCommonResources.Devices {
         if (key == FILEINFO_NOTES) {
           char[] Notes = field.ToCharArray();
           if (Notes.Length != 0 && Notes != null) {
-            if (Notes[3] == '0') {
+            if (Notes.ElementAtOrDefault(3) == '0') {
               Table += "Recognized: " + "N/A\r\n";
             }
-            if (Notes[3] == '1') {
+            if (Notes.ElementAtOrDefault(3) == '1') {
               Table += "Recognized: " + "Y\r\n";
             }
-            if (Notes[3] == '2') {
+            if (Notes.ElementAtOrDefault(3) == '2') {
               Table += "Recognized: " + "N\r\n";
             }
           } else {

@@ -107,12 +107,13 @@ namespace AlienCommonResources.Devices
                             // The probe connection is always closed over USB, even when
                             // DeviceConnect fails or throws, so the new AlienDevice can open its
                             // own session on the same index. Over Wi-Fi the probe connection is
-                            // left open. The result of DeviceDisconnect replaces the connect
-                            // result, so a failed connect followed by a clean disconnect still
-                            // reports success.
+                            // left open. The result of DeviceDisconnect is returned only when the
+                            // connect succeeded, so a failed connect keeps its error.
                             if (commType == CommunicationType.USB)
                             {
-                                resultCode = testDevCom.DeviceDisconnect();
+                                ResultCode disconnectResult = testDevCom.DeviceDisconnect();
+                                if (resultCode.ResultCodeIsCorrect())
+                                    resultCode = disconnectResult;
                             }
                         }
                     }
@@ -349,7 +350,7 @@ namespace AlienCommonResources.Devices
 
             if (CommunicationType.WIFI == commType)
             {
-                comm = new WIFICommunication("192.168.68.235");
+                comm = new WIFICommunication("192.168.68.240");
             }
             else
             {
@@ -549,8 +550,8 @@ namespace AlienCommonResources.Devices
                     AlienGlobals.connectDeviceEvent.UpdateProgressBar(++AlienGlobals.connectDeviceEvent.ProgressBarValue);
 
                     // A configuration found on the server is written to the device and then
-                    // removed from the server even if writing fails. In that case only a message
-                    // is shown and the flow goes on to CheckCFG.
+                    // removed from the server once the write succeeds. If writing fails, only a
+                    // message is shown and the flow goes on to CheckCFG.
                     byte[]? i_data = null;
                     i_device.GetDeviceSignature(false);
                     i_device.GetDeviceOTP();
@@ -559,7 +560,8 @@ namespace AlienCommonResources.Devices
                     {
                         AlienGlobals.connectDeviceEvent.UpdateProgressBar(++AlienGlobals.connectDeviceEvent.ProgressBarValue);
                         resultCode = i_device.WriteCFG(i_data);
-                        i_device.RemoveCFG();
+                        if (resultCode.ResultCodeIsCorrect())
+                            i_device.RemoveCFG();
 
                         if (!resultCode.ResultCodeIsCorrect())
                         {
@@ -584,11 +586,11 @@ namespace AlienCommonResources.Devices
                             {
                                 SubscriptionResult? subscriptionResult = null;
                                 // -887 is the value treated here as lost internet. In that case
-                                // the device is not stored as the current device, so registration
-                                // is left incomplete, while resultCode still holds the successful
-                                // ABL result.
+                                // the device is not stored as the current device, and -887 is
+                                // returned, so registration fails.
                                 if (i_device.GetDeviceSubscription(ref subscriptionResult) == -887)
                                 {
+                                    resultCode = new ResultCode(-887);
                                     MessageBox.Show(AlienGlobals.GetTranslation("IDS_INTERNET_EXIT_ERROR"));
                                 }
                                 else
@@ -660,7 +662,7 @@ namespace AlienCommonResources.Devices
                 byte[]? i_data = null;
                 i_device.GetDeviceSignature(false);
 
-                // Unlike RegisterDevice, the server copy is removed only after a successful write,
+                // As in RegisterDevice, the server copy is removed only after a successful write,
                 // so a failed import can be retried.
                 if ((i_device.DownloadCFG(ref i_data) == 0) && (i_data != null))
                 {
@@ -677,8 +679,10 @@ namespace AlienCommonResources.Devices
 
                 // Check the last saved CFG against the server's
                 resultCode = i_device.CheckCFG();
-                // Get ABL file from the device
-                resultCode = i_device.GetABL();
+                // Get ABL file from the device; its result is returned when the CFG check passed
+                ResultCode ablResult = i_device.GetABL();
+                if (resultCode.ResultCodeIsCorrect())
+                    resultCode = ablResult;
             }
             return resultCode;
         }
@@ -1399,16 +1403,13 @@ namespace AlienCommonResources.Devices
                             resultCode = i_device.InitializeDevice();
                             if (resultCode.ResultCodeIsCorrect())
                             {
-                                resultCode = UpdateFMWStressTest();
+                                resultCode = UpdateFMWStressTest(i_device);
                                 if (resultCode.ResultCodeIsCorrect())
                                 {
-                                    // This uses the device field, not i_device. Both
-                                    // UpdateFMWStressTest and this line throw
-                                    // NullReferenceException if no device has been registered.
-                                    resultCode = device.InitializeDevice();
+                                    resultCode = i_device.InitializeDevice();
                                     if (resultCode.ResultCodeIsCorrect())
                                     {
-                                        WriteLog("Procedura OK, versione FMW: " + device.FMWVersion);
+                                        WriteLog("Procedura OK, versione FMW: " + i_device.FMWVersion);
                                     }
                                     else
                                     {
@@ -1555,29 +1556,29 @@ namespace AlienCommonResources.Devices
         /// <summary>  
         /// Update the FMW of the device for the stress test
         /// </summary>  
-        private ResultCode UpdateFMWStressTest()
+        private ResultCode UpdateFMWStressTest(AlienDevice i_device)
         {
             WriteLog("in UpdateFMW");
             ResultCode resultCode = new ResultCode(0);
 
             // Aggiorna AOS.bin
-            if (device.FMWVersionForUpdates == "01.00.00" || device.FMWVersionForUpdates == "01.02.00")
+            if (i_device.FMWVersionForUpdates == "01.00.00" || i_device.FMWVersionForUpdates == "01.02.00")
             {
                 WriteLog("carico FMW 1.01");
-                resultCode = device.UpdateAOS(File.ReadAllBytes(Path.Combine(AlienGlobals.UpdateDir, "AOS_1_01.bin")), "AOS.bin");
+                resultCode = i_device.UpdateAOS(File.ReadAllBytes(Path.Combine(AlienGlobals.UpdateDir, "AOS_1_01.bin")), "AOS.bin");
                 if (resultCode.ResultCodeIsCorrect())
                     WriteLog("updated FMW 1.01");
             }
-            else if (device.FMWVersionForUpdates == "01.01.00")
+            else if (i_device.FMWVersionForUpdates == "01.01.00")
             {
                 WriteLog("carico FMW 1.02");
-                resultCode = device.UpdateAOS(File.ReadAllBytes(Path.Combine(AlienGlobals.UpdateDir, "AOS_1_02.bin")), "AOS.bin");
+                resultCode = i_device.UpdateAOS(File.ReadAllBytes(Path.Combine(AlienGlobals.UpdateDir, "AOS_1_02.bin")), "AOS.bin");
                 if (resultCode.ResultCodeIsCorrect())
                     WriteLog("updated FMW 1.02");
             }
             else
             {
-                WriteLog("Errore versione FMW non riconosciuta: " + device.FMWVersionForUpdates);
+                WriteLog("Errore versione FMW non riconosciuta: " + i_device.FMWVersionForUpdates);
             }
 
             WriteLog("fine UpdateFMW");

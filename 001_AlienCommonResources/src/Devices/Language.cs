@@ -95,13 +95,14 @@ namespace AlienCommonResources.Devices
                     {
                         sType = String.Format("0x{0:X4}", Code);
 
-                        // After the matching group, the scan continues to end of file, across
-                        // later [GROUP] lines. Each of those lines then needs at least two ';' or
-                        // it throws.
+                        // After the matching group, the scan stops at the next [GROUP] line.
                         while (!sr.EndOfStream)
                         {
                             String Msg = String.Empty;
-                            this.Language_ExtractMessage(sr.ReadLine(), sType, ref Msg);
+                            String Line = sr.ReadLine();
+                            if (Line.StartsWith("[GROUP]"))
+                                break;
+                            this.Language_ExtractMessage(Line, sType, ref Msg);
                             if (!String.IsNullOrEmpty(Msg))
                             {
                                 sr.Close();

@@ -146,6 +146,20 @@ namespace Alien.Tests.Common
             Assert.Equal(changed, File.ReadAllBytes(Path.Combine(AlienGlobals.RootDir, "docs", "b.txt")));
             Assert.Equal(untouched, File.GetLastWriteTimeUtc(Path.Combine(AlienGlobals.RootDir, "docs", "a.txt")));
 
+            // A file the service lacks fails the download even though a later one arrives.
+            ws.Write(Encoding.ASCII.GetBytes($"PROD;ObnovelSuiteFiles;10100\nDOC;docs/c.txt;-;1;0\nDOC;docs/b.txt;{Md5(changed)};2;0\n"), "updates", "NSN", "ObnovelSuiteFiles", "info.upd");
+            Assert.Equal(WsStandIn.NotFound, new UpdateManager(null, "ObnovelSuiteFiles", "1.00.00").CheckAndDownload(AlienGlobals.DESTINATION_DEVICE_PANEL, false));
+            // A file that cannot be written still closes the dialog the download showed.
+            ws.Write(Encoding.ASCII.GetBytes($"PROD;ObnovelSuiteFiles;10100\nDOC;docs/b.txt;{Md5(changed)};2;0\n"), "updates", "NSN", "ObnovelSuiteFiles", "info.upd");
+            File.Delete(Path.Combine(AlienGlobals.RootDir, "docs", "b.txt"));
+            Directory.CreateDirectory(Path.Combine(AlienGlobals.RootDir, "docs", "b.txt"));
+            var dialog = new List<LongOperationAction>();
+            EventHandler<LongOperationEventArgs> onChange = (s, e) => dialog.Add(e.Action);
+            AlienGlobals.longOperationHelper.Changed += onChange;
+            Assert.Equal(-9998, new UpdateManager(null, "ObnovelSuiteFiles", "1.00.00").CheckAndDownload(AlienGlobals.DESTINATION_LONG_OPERATION_HELPER, false));
+            AlienGlobals.longOperationHelper.Changed -= onChange;
+            Assert.Equal((LongOperationAction.Show, LongOperationAction.Close), (dialog.First(), dialog.Last()));
+
             bool toDownload = true;
             Assert.Equal(0, new UpdateManager(null, "ObnovelSuiteDB", "1.01.00").CheckIfThereAreFilesToDownload(AlienGlobals.DESTINATION_DEVICE_PANEL, ref toDownload, false));
             Assert.False(toDownload);

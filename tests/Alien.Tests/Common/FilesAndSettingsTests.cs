@@ -168,14 +168,14 @@ namespace Alien.Tests.Common
         }
 
         /// <summary>An .alien file: marker, info block (version, length, CRC), 27 fields of 32 bytes, data.</summary>
-        private static byte[] AlienFile(byte[] data, bool breakHeader = false, bool breakData = false)
+        private static byte[] AlienFile(byte[] data, bool breakHeader = false, bool breakData = false, string notes = "NTS1")
         {
             byte[] fields = new byte[27 * 32];
             void Field(int index, byte type, byte[] value) { fields[index * 32] = type; fields[index * 32 + 1] = (byte)value.Length; value.CopyTo(fields, index * 32 + 2); }
             Field(AlienHeader.FILEINFO_PRTNAME, 1, Encoding.ASCII.GetBytes("PRT100"));
             Field(AlienHeader.FILEINFO_HARDWARE, 1, Encoding.ASCII.GetBytes("0281012345"));
             Field(AlienHeader.FILEINFO_SOFTWARE, 2, new byte[] { 0x12, 0xAB });
-            Field(AlienHeader.FILEINFO_NOTES, 1, Encoding.ASCII.GetBytes("NTS1"));
+            Field(AlienHeader.FILEINFO_NOTES, 1, Encoding.ASCII.GetBytes(notes));
             Field(AlienHeader.FILEINFO_EPROMSIZE, 1, Encoding.ASCII.GetBytes(data.Length.ToString("X4")));
             Field(AlienHeader.FILEINFO_TYPE_CRC32, 1, Encoding.ASCII.GetBytes((Crc32.HashToUInt32(data) ^ (breakData ? 1u : 0u)).ToString("X8")));
             var file = new List<byte>(Encoding.ASCII.GetBytes(AlienHeader.MARKER));
@@ -201,6 +201,11 @@ namespace Alien.Tests.Common
             Assert.Contains("Hardware number: 0281012345\r\n", header.GetHeader());
             Assert.Contains("Recognized: Y\r\n", header.GetHeader());
             Assert.Contains("PRT: PRT100\r\n", header.GetHeader_AD());
+            var shortNotes = new AlienHeader();
+            byte[] shortFile = AlienFile(data, notes: "NT");
+            Assert.True(shortNotes.LoadAlienHeaderInfo(shortFile) && shortNotes.LoadAlienHeaderWthFile(shortFile));
+            Assert.DoesNotContain("Recognized", shortNotes.GetHeader());
+            Assert.DoesNotContain("Riconosciuto", shortNotes.GetHeader_AD());
 
             foreach (byte[] broken in new[] { AlienFile(data, breakHeader: true), AlienFile(data, breakData: true) })
             {
@@ -224,6 +229,7 @@ namespace Alien.Tests.Common
                 Assert.Equal("No ECU connected" + Environment.NewLine + "retry", AlienGlobals.GetMessageFromResultCode(new ResultCode(0x7001)));
                 Assert.Equal("Other group", AlienGlobals.GetMessageFromResultCode(new ResultCode(0x10001)));
                 Assert.Equal("UM00:7002", AlienGlobals.GetMessageFromResultCode(new ResultCode(0x7002)));
+                Assert.Equal("UM00:0001", AlienGlobals.GetMessageFromResultCode(new ResultCode(0x0001)));
                 Assert.Equal("UM00:0001", new Language().Language_GetMessageLng(1, 0));
             }
             finally

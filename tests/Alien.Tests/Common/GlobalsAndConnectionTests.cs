@@ -51,10 +51,13 @@ namespace Alien.Tests.Common
             m_suite.Dispose();
         }
 
+        /// <summary>The time server keeps silent, so the test takes its 5 s and a tick comes while it runs.</summary>
         [Fact]
-        public void ConnectionTestPromptsWhenTheServiceIsDown()
+        public void ConnectionTestPromptsWhenATestFailsAndSkipsATickWhileOneRuns()
         {
             AlienGlobals.WS_URL = $"http://127.0.0.1:{LoopbackHttp.FreePort()}";
+            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            Environment.SetEnvironmentVariable("ALIEN_NTP_SERVER", silent.Client.LocalEndPoint.ToString());
             var shown = new BlockingCollection<LongOperationEventArgs>();
             EventHandler<LongOperationEventArgs> onChange = (s, e) => shown.Add(e);
             AlienGlobals.longOperationHelper.Changed += onChange;
@@ -62,6 +65,8 @@ namespace Alien.Tests.Common
             try
             {
                 service.InitializeService();
+                Assert.True(SpinWait.SpinUntil(() => AlienGlobals.ConnectionWorker.IsBusy, 5000));
+                ((Timer)typeof(ConnectionTestService).GetField("m_timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Change(100, Timeout.Infinite);
                 Assert.True(shown.TryTake(out LongOperationEventArgs prompt, 20000));
                 Assert.Equal((LongOperationAction.Show, LongOperationHelper.TEXT, "The internet connection is not available. Check it and try again."),
                     (prompt.Action, prompt.Mode, prompt.Text));
