@@ -16,7 +16,7 @@ namespace Obnovel.Libraries.Utility
             {
                 //Unicode Encode Covering all characters
                 byte[] byteContents = Encoding.Unicode.GetBytes(strText);
-                var hash = new SHA256CryptoServiceProvider();
+                using var hash = new SHA256CryptoServiceProvider();
                 byte[] hashText = hash.ComputeHash(byteContents);
 
                 // 32Byte hashText separate

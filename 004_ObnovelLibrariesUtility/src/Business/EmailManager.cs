@@ -18,7 +18,7 @@ namespace Obnovel.Libraries.Utility.Business
         /// </summary>
         public void SendEmail(string i_from, string i_fromName,  IEnumerable<string> i_to, string i_subject, string i_cc, string i_bcc, string i_plainText, string i_htmlText, string i_footer, EmailComposerConfiguration i_configuration, IEnumerable<LinkedResource> i_linkedResources, IEnumerable<Attachment> i_attachments, bool i_applySignature = true)
         {
-            var message = new MailMessage();
+            using var message = new MailMessage();
             string htmldoc = "";
             // The signature template has one {0} placeholder, and i_footer fills it. Literal
             // braces added to the template would make string.Format throw.
@@ -71,7 +71,7 @@ namespace Obnovel.Libraries.Utility.Business
             //************************************************
             // SENDER SMTP
             //************************************************
-            SmtpClient smtp = new SmtpClient(i_configuration.SmtpServer);
+            using SmtpClient smtp = new SmtpClient(i_configuration.SmtpServer);
             // EmailMode is compared exactly, so a case mismatch falls through to the server's
             // defaults with no credentials set.
             if (i_configuration.EmailMode == "REMOTE")

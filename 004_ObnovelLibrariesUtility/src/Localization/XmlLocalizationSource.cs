@@ -62,9 +62,9 @@ namespace Obnovel.Libraries.Utility.Localization {
                     XmlNodeList stringNodes = xmlLocalizationDocument.SelectNodes("//LanguageFile/String");
 
                     foreach (XmlNode stringNode in stringNodes) {
-                        // A String node without a "key" attribute throws here. The general catch
-                        // below swallows it, and the rest of that file is skipped.
-                        string key = stringNode.Attributes["key"].Value;
+                        // A String node without a "key" attribute aborts the load like a wrong
+                        // root element.
+                        string key = stringNode.Attributes["key"]?.Value ?? throw new FormatException("A String node has no key attribute.");
                         string textValue = stringNode.InnerText;
 
                         if (localizedStrings.ContainsKey(key)) {
@@ -75,7 +75,7 @@ namespace Obnovel.Libraries.Utility.Localization {
                     }
                 } catch (FileNotFoundException) {
                     // Just skip it if there's no language file
-                } catch (FormatException) {
+                } catch (Exception e) when (e is FormatException || e is XmlException) {
                     // Propagate the exception if the xml file is not structured properly
                     throw;
                 } catch (Exception) {

@@ -43,11 +43,16 @@ namespace Alien.Tests.Libraries
         public void SendsMessageWithSignatureIconsCopiesAndAttachments()
         {
             var chart = new LinkedResource(new MemoryStream(new byte[] { 1, 2, 3 }), "image/png") { ContentId = "chart" };
-            var report = new Attachment(new MemoryStream(Encoding.UTF8.GetBytes("report body")), "report.txt");
+            string reportPath = Path.Combine(m_dir, "report.txt");
+            File.WriteAllText(reportPath, "report body");
+            var report = new Attachment(reportPath);
 
             new EmailManager().SendEmail("shop@example.com", "Shop", new[] { "a@example.com", "b@example.com" }, "Your report",
                 "cc@example.com", "bcc@example.com", "plain text", "<p>Hello</p>", "FOOTER TEXT", Config(),
                 new[] { chart }, new[] { report });
+            // The attached file and the icons are let go once the message is sent.
+            foreach (string sent in new[] { reportPath, Path.Combine(m_dir, "o.jpg") })
+                new FileStream(sent, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             MimeMessage mail = Received(out SmtpMessage raw);
             Assert.Equal("Your report", mail.Subject);
