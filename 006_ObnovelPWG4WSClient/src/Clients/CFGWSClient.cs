@@ -111,7 +111,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     {
                         // For an API error, the return code comes from the server's error body,
                         // read as an int.
-                        ret = ((ae.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>()).Result;
+                        try { ret = ((ae.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>()).Result; }
+                        catch (AggregateException) { ret = PWG4PreFailCodes.GenericError; }
                     }
                     else
                     {
@@ -228,7 +229,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     {
                         // For an API error, the return code comes from the server's error body,
                         // read as an int.
-                        ret = ((ae.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>()).Result;
+                        try { ret = ((ae.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>()).Result; }
+                        catch (AggregateException) { ret = PWG4PreFailCodes.GenericError; }
                     }
                     else
                     {

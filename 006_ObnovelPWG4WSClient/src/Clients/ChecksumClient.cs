@@ -3,6 +3,7 @@ using Obnovel.PWG4.WS.Client.Enumerators;
 using Obnovel.PWG4.WS.Client.Models;
 using Newtonsoft.Json;
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -188,9 +189,9 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     if (ex.InnerException is Libraries.API.Exceptions.APIResultException)
                     {
                         // Reads the error code from the response carried by the API exception.
-                        // This blocks a second time; a failure here escapes this handler and is
-                        // not caught by the later catch.
-                        result = (ex.InnerException as Libraries.API.Exceptions.APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        // This blocks a second time; a body that is not a number gives -998.
+                        try { result = (ex.InnerException as Libraries.API.Exceptions.APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { result = -998; }
                     }
                     else
                     {
@@ -254,7 +255,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (ex.InnerException is Libraries.API.Exceptions.APIResultException)
                     {
-                        result = (ex.InnerException as Libraries.API.Exceptions.APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { result = (ex.InnerException as Libraries.API.Exceptions.APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { result = -998; }
                     }
                     else
                     {
@@ -314,7 +316,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (ex.InnerException is Libraries.API.Exceptions.APIResultException)
                     {
-                        result = (ex.InnerException as Libraries.API.Exceptions.APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { result = (ex.InnerException as Libraries.API.Exceptions.APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { result = -998; }
                     }
                     else
                     {
@@ -358,9 +361,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
         }
 
         /// <summary>
-        /// Parameters go into the URL without escaping, so '&amp;', '=' or '#' in a value would
-        /// change the query. The body is parsed without stripping quotes, so a quoted number
-        /// throws.
+        /// Parameters go into the URL escaped, so '&amp;', '=' or '#' in a value stays in that
+        /// value. The body is parsed without stripping quotes, so a quoted number throws.
         /// </summary>
         private async Task<int> NeedOriPerformRequest(string sn, string namePrt, string guid)
         {
@@ -373,7 +375,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 result = int.Parse(
                     (await PerformRequestAsync(
                             HttpMethod.Post,
-                            $"{m_serverURL}/Checksum/NeedOri?sn={sn}&namePrt={namePrt}&guid={guid}",
+                            $"{m_serverURL}/Checksum/NeedOri?sn={WebUtility.UrlEncode(sn)}&namePrt={WebUtility.UrlEncode(namePrt)}&guid={WebUtility.UrlEncode(guid)}",
                             client).ConfigureAwait(false)
                     ).Content.ReadAsStringAsync().Result);
             }
@@ -388,8 +390,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 result = int.Parse(
                     (await PerformRequestAsync(
                             HttpMethod.Post,
-                            $"{m_serverURL}/Checksum/Calculate?sn={sn}&namePrt={namePrt}&guid={guid}" +
-                            $"&needOri={needOri}&fixCks={fixCks}&CVN={CVN}",
+                            $"{m_serverURL}/Checksum/Calculate?sn={WebUtility.UrlEncode(sn)}&namePrt={WebUtility.UrlEncode(namePrt)}&guid={WebUtility.UrlEncode(guid)}" +
+                            $"&needOri={WebUtility.UrlEncode(needOri)}&fixCks={WebUtility.UrlEncode(fixCks)}&CVN={WebUtility.UrlEncode(CVN)}",
                             client).ConfigureAwait(false)
                     ).Content.ReadAsStringAsync().Result);
             }
@@ -404,7 +406,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 result = int.Parse(
                     (await PerformRequestAsync(
                             HttpMethod.Post,
-                            $"{m_serverURL}/Checksum/Patch?sn={sn}&namePrt={namePrt}&guid={guid}",
+                            $"{m_serverURL}/Checksum/Patch?sn={WebUtility.UrlEncode(sn)}&namePrt={WebUtility.UrlEncode(namePrt)}&guid={WebUtility.UrlEncode(guid)}",
                             client).ConfigureAwait(false)
                     ).Content.ReadAsStringAsync().Result);
             }

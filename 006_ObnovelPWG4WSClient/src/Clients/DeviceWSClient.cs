@@ -222,10 +222,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     response = PerformPostReq($"{m_serverURL}/Device/get-customer-code", httpClient, content);
                     if (response.IsSuccessStatusCode)
                     {
-                        // After the quotes are stripped, deserializing as a string needs the
-                        // remaining text to be valid JSON. An unquoted word is not valid JSON and
-                        // throws, giving -998.
-                        string r = response.Content.ReadAsStringAsync().GetAwaiter().GetResult().Replace("\"", string.Empty);
+                        // The code arrives as a JSON string and is deserialized with its quotes.
+                        string r = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         customerCode = JsonConvert.DeserializeObject<string>(r);
                     }
                     else

@@ -219,12 +219,13 @@ namespace Obnovel.PWG4.WS.Client.Clients
             catch (AggregateException aex)
             {
                 // An APIResultException carries the server's response, whose body is read as the
-                // integer code; other inner exceptions give -998, and no inner exception gives
-                // -999.
+                // integer code; a body that is not a number and other inner exceptions give -998,
+                // and no inner exception gives -999.
                 if (aex.InnerException != null)
                 {
                     if (aex.InnerException is APIResultException)
-                        ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { ret = -998; }
                     else ret = -998;
                 }
                 else ret = -999;
@@ -286,7 +287,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 if (aex.InnerException != null)
                 {
                     if (aex.InnerException is APIResultException)
-                        ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { ret = -998; }
                     else ret = -998;
                 }
                 else ret = -999;
@@ -347,7 +349,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 if (aex.InnerException != null)
                 {
                     if (aex.InnerException is APIResultException)
-                        ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { ret = -998; }
                     else ret = -998;
                 }
                 else ret = -999;

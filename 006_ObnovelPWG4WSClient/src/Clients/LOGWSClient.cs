@@ -97,7 +97,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 if (aex.InnerException != null)
                 {
                     if (aex.InnerException is APIResultException)
-                        ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { ret = -998; }
                     else ret = -998;
                 }
                 else ret = -999;

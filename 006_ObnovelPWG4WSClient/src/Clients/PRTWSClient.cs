@@ -24,8 +24,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
         public int GetPRTData(PRTRequest prtRequest, ref byte[] prt)
         {
-            // prt is set to null on a non-success status, but after an exception it is nulled only
-            // if the log write also fails, so -998 can leave the caller's old value.
+            // prt is set to null on a non-success status and after an exception.
             int ret = -999;
 
             //Compute the JSon of the request
@@ -54,6 +53,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 }
                 catch (Exception ex)
                 {
+                    prt = null;
                     ret = -998;
                     try
                     {
@@ -93,7 +93,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 if (aex.InnerException != null)
                 {
                     if (aex.InnerException is APIResultException)
-                        ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998;
+                        try { ret = (aex.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? -998; }
+                        catch (AggregateException) { ret = -998; }
                     else ret = -998;
                 }
                 else ret = -999;

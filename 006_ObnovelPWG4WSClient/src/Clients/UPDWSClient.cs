@@ -42,7 +42,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                         // An API error returns the int the server sent in the response body. If
                         // that read gives null, the result is int.MinValue here, whereas the
                         // length and file methods fall back to 0.
-                        ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? int.MinValue;
+                        try { ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? int.MinValue; }
+                        catch (AggregateException) { ret = -998; }
                     }
                     else
                     {
@@ -163,7 +164,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (e.InnerException is APIResultException)
                     {
-                        ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? int.MinValue;
+                        try { ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? int.MinValue; }
+                        catch (AggregateException) { ret = -998; }
                     }
                     else
                     {
@@ -367,7 +369,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (e.InnerException is APIResultException)
                     {
-                        ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0;
+                        try { ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0; }
+                        catch (AggregateException) { ret = -998; }
                     }
                     else
                     {
@@ -477,7 +480,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (e.InnerException is APIResultException)
                     {
-                        ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0;
+                        try { ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0; }
+                        catch (AggregateException) { ret = -998; }
                     }
                     else
                     {
@@ -646,7 +650,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (e.InnerException is APIResultException)
                     {
-                        ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0;
+                        try { ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0; }
+                        catch (AggregateException) { ret = -998; }
                     }
                     else
                     {
@@ -814,7 +819,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 {
                     if (e.InnerException is APIResultException)
                     {
-                        ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0;
+                        try { ret = (e.InnerException as APIResultException)?.GetHTTPResponseDataAsync<int>().Result ?? 0; }
+                        catch (AggregateException) { ret = -998; }
                     }
                     else
                     {
@@ -956,8 +962,8 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 try
                 {
-                    // Unlike the network methods, this one does not create the Logs directory
-                    // first, so the write can fail and give -997.
+                    // As in the network methods, the Logs directory is created first.
+                    if (!Directory.Exists("Logs")) { Directory.CreateDirectory("Logs"); }
                     File.WriteAllText($"Logs/{Guid.NewGuid().ToString()}_{DateTime.Now.ToString("yyyyMMddHHmmss")}", e.Message);
                 }
                 catch { retCode = -997; }

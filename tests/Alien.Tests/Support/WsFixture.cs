@@ -28,7 +28,7 @@ namespace Alien.Tests.Support
         public async Task InitializeAsync()
         {
             App = await WsStandIn.StartAsync(Url, DataDir);
-            State.AddDevice(new DeviceRecord(Serial, BootSerial, Signature, "40321"));
+            State.AddDevice(new DeviceRecord(Serial, BootSerial, Signature, "CUST-40321"));
             State.AddDevice(new DeviceRecord(OtherSerial, null, OtherSignature, null));
         }
 

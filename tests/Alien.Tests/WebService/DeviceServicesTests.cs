@@ -118,7 +118,7 @@ namespace Alien.Tests.WebService
 
             string code = null, otp = null;
             Assert.Equal(0, client.GetCustomerCode(new CustomerCodeRequest { SerialNumber = Serial, Signature = Sign() }, ref code));
-            Assert.Equal("40321", code);
+            Assert.Equal("CUST-40321", code);
             Assert.Equal(WsStandIn.NotFound, client.GetCustomerCode(new CustomerCodeRequest { SerialNumber = OtherSerial, Signature = Sign(OtherSignature) }, ref code));
             Assert.Equal(0, client.GetDeviceOTP(new AuthRequest { sn = Serial, signFile = Sign() }, ref otp));
             Assert.Matches("^[0-9]{6}$", otp);
@@ -136,6 +136,8 @@ namespace Alien.Tests.WebService
 
             Assert.Equal(0, Uploading(new FileWSClient(m_ws.Url), ("signFile", Signature), ("ori", new byte[] { 5, 6, 7 })).SendChecksumFile(Serial, "g3"));
             Assert.Equal(new byte[] { 5, 6, 7 }, m_ws.State.Read("checksum", Serial, "g3"));
+            using (var broken = new LoopbackHttp(_ => (500, "Internal Server Error")))
+                Assert.Equal(-998, Uploading(new FileWSClient(broken.Url.TrimEnd('/')), ("signFile", Signature)).SendChecksumFile(Serial, "g4"));
 
             VRFileObject vr = null;
             Assert.Equal(WsStandIn.NotFound, files.GetVRFileeData(new GetVRFileRequest { sn = Serial, signFile = Sign() }, ref vr));
