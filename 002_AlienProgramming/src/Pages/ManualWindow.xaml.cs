@@ -71,9 +71,10 @@ namespace AlienProgramming.Pages
                 Point currentPoint = this.PointToScreen(e.GetPosition(this));
 
                 // Moves the window by the mouse delta since the last event, so the anchor must be
-                // refreshed afterwards or each move would add up the full offset again.
-                this.Left = this.Left + currentPoint.X - anchorPoint.X;
-                this.Top = this.Top + currentPoint.Y - anchorPoint.Y;
+                // refreshed afterwards or each move would add up the full offset again. The delta
+                // is in screen pixels and is converted to the window's device-independent units.
+                this.Left = this.Left + PixelsToPoints((int)Math.Round(currentPoint.X - anchorPoint.X), "X");
+                this.Top = this.Top + PixelsToPoints((int)Math.Round(currentPoint.Y - anchorPoint.Y), "Y");
 
                 anchorPoint = currentPoint;
 
@@ -183,9 +184,9 @@ namespace AlienProgramming.Pages
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
         {         
 
-            // Logo width scales with the window as 500 out of 1920 units, so a 960-wide window
-            // gets a 250-wide logo.
-            AlienLogo.Width = this.Width * 500 / 1920;
+            // Logo width scales with the window's new size, maximised too, as 500 out of 1920
+            // units, so a 960-wide window gets a 250-wide logo.
+            AlienLogo.Width = e.NewSize.Width * 500 / 1920;
 
             // Se la finestra è massimizzata metto il bordo a 0.
             if (this.WindowState == WindowState.Maximized)

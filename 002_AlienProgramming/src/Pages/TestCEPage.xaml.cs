@@ -28,7 +28,10 @@ namespace AlienProgramming.Pages
             device = AlienGlobals.DeviceManager.device;
             if (device != null)
             {
-                device.ECUProcessChanged += ProgressChanged;
+                // Device events reach the page only while it is shown, so the device does not keep
+                // a page that was left alive.
+                Loaded += (s, e) => device.ECUProcessChanged += ProgressChanged;
+                Unloaded += (s, e) => device.ECUProcessChanged -= ProgressChanged;
                 this.progressBarBackgroundWorker.WorkerReportsProgress = true;
                 this.progressBarBackgroundWorker.ProgressChanged += this.ProgressBarProgressChanged;
                 this.progressBarBackgroundWorker.DoWork += this.ProgressBarDoWork;
@@ -240,7 +243,9 @@ namespace AlienProgramming.Pages
             else
             {
                 isGoing = false;
-                SetOperationProgressText("Operazione completata");
+                // An error of the worker, such as a missing reference or protocol file, is shown
+                // instead of the completion text.
+                SetOperationProgressText(e.Error == null ? "Operazione completata" : e.Error.Message);
                 button_Start.IsEnabled = true;
                 button_Stop.IsEnabled = false;
                 OBDRadioButton.IsEnabled = true;
