@@ -561,9 +561,10 @@ namespace AlienCommonResources.Devices
                         AlienGlobals.connectDeviceEvent.UpdateProgressBar(++AlienGlobals.connectDeviceEvent.ProgressBarValue);
                         resultCode = i_device.WriteCFG(i_data);
                         if (resultCode.ResultCodeIsCorrect())
+                        {
                             i_device.RemoveCFG();
-
-                        if (!resultCode.ResultCodeIsCorrect())
+                        }
+                        else
                         {
                             MessageBox.Show(string.Format(AlienGlobals.GetTranslation("IDS_CFG_NOT_IMPORTED"), resultCode));
                         }
