@@ -167,7 +167,7 @@ namespace AlienCommonResources
             if (DataReader.IsDBNull(index)) return null;
 
             // Parses with the current culture, so date text must match that culture's format.
-            return (DateTime?)DateTime.Parse((string)DataReader.GetString(index));
+            return DateTime.Parse(DataReader.GetString(index));
         }
 
         public void queryFinalize()
@@ -216,9 +216,8 @@ namespace AlienCommonResources
             {
                 statement.ExecuteNonQuery();
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var msg = e.Message;
                 // The exception is swallowed; callers only see false.
                 return false;
             }

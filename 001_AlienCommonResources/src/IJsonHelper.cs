@@ -15,12 +15,12 @@ namespace AlienCommonResources
         bool UserSettingsIsValid();
         void ResetUserSettings();
         void UpdateDefaultLang(string defaultLang);
-        void UpdateDefaultUnit(string dafaultUnit);
+        void UpdateDefaultUnit(string defaultUnit);
         void ReadAllColumnsVisibility();
         void UpdateColumnVisibility(string columnId, bool visibility);
 
         // Wrapper
-        bool IsLangSupported(string Lanuage);
+        bool IsLangSupported(string Language);
         string WhichLangIsAlreadySet();
         bool isUnitMeasureAlreadySet();
 

@@ -309,7 +309,7 @@ namespace AlienCommonResources
         /// <summary>
         ///  Read and import a set of columns visibility values 
         /// </summary>
-        public string ImprtColumnSettings()
+        public string ImportColumnSettings()
         {
             string result = string.Empty;
             try

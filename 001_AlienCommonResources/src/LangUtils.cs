@@ -66,9 +66,8 @@ namespace AlienCommonResources
       
         public void SetDefaultLanguage(string targetApplication)
         {
-            // The third argument has no placeholder and is ignored; the name becomes e.g.
-            // "App_en-US.xaml".
-            SetLanguageResourceDictionary(string.Format("{0}_{1}.xaml", targetApplication, GetCurrentCultureNameJSon(),"xaml"));
+            // The name becomes e.g. "App_en-US.xaml".
+            SetLanguageResourceDictionary(string.Format("{0}_{1}.xaml", targetApplication, GetCurrentCultureNameJSon()));
         }
 
         public void SetDefaultLanguage(string Lang, string targetApplication)
@@ -88,13 +87,10 @@ namespace AlienCommonResources
         }
         public string GetLocXAMLFilePath(string inFiveCharLang)
         {
-            string returnFilePath ;
             // Unlike the loaders above, this path has no application prefix, e.g. "it-IT" gives
             // "Lang\it-IT.xaml".
             string fileName = inFiveCharLang + ".xaml";
-            returnFilePath = Path.Combine( System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Lang", fileName);
-
-            return returnFilePath;
+            return Path.Combine( System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Lang", fileName);
 
         }
         public string GetUnitMeasureNameJSon()

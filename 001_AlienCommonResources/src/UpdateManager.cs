@@ -35,23 +35,23 @@ namespace AlienCommonResources
             return position;
         }
 
-        public UpdateManager(AlienDevice d, string p, string v, string c, string pr, List<string> crp) : this(d, p, v, c, pr)
+        public UpdateManager(AlienDevice i_device, string i_package, string i_version, string i_communicationMode, string i_prt, List<string> i_crps) : this(i_device, i_package, i_version, i_communicationMode, i_prt)
         {
-            CRPs = crp;
+            CRPs = i_crps;
         }
 
-        public UpdateManager(AlienDevice d, string p, string v, string c, string pr) : this(d, p, v)
+        public UpdateManager(AlienDevice i_device, string i_package, string i_version, string i_communicationMode, string i_prt) : this(i_device, i_package, i_version)
         {
-            communicationMode = c;
-            prt = pr;
+            communicationMode = i_communicationMode;
+            prt = i_prt;
         }
         public List<DownloadedFiles> downloadedFiles = new List<DownloadedFiles>();
 
-        public UpdateManager(AlienDevice d, string p, string v)
+        public UpdateManager(AlienDevice i_device, string i_package, string i_version)
         {
-            device = d;
-            package = p;
-            version = v;
+            device = i_device;
+            package = i_package;
+            version = i_version;
         }
 
         const string SN = "SN";
@@ -233,45 +233,45 @@ namespace AlienCommonResources
         private bool CheckFileAttributeToDownload(string fileName, string MD5, uint CRC32)
         {
             bool response = false;
-            bool douwloadThisFile = true;
+            bool downloadThisFile = true;
             if (CheckFileName())
             {
                 if (communicationMode == "OBD")
                 {
                     if (!Path.GetFileName(fileName).StartsWith(string.Format("{0}_{1}", communicationMode, prt)))
                     {
-                        douwloadThisFile = false;
+                        downloadThisFile = false;
                     }
                 }
                 else if (communicationMode == "BOOT")
                 {
                     if (!Path.GetFileName(fileName).StartsWith(communicationMode))
                     {
-                        douwloadThisFile = false;
+                        downloadThisFile = false;
                     }
                     else if (!CRPs.Contains(fileName))
                     {
-                        douwloadThisFile = false;
+                        downloadThisFile = false;
                     }
                 }
             }
 
-            if (douwloadThisFile)
+            if (downloadThisFile)
             {
                 switch (package)
                 {
                     //SN packages
                     case "AOSFW":
-                        response = VerifiyCRC32ToCheckDownload(fileName, CRC32);
+                        response = VerifyCRC32ToCheckDownload(fileName, CRC32);
                         break;
                     case "AOS":
-                        response = VerifiyCRC32ToCheckDownload(fileName, CRC32);
+                        response = VerifyCRC32ToCheckDownload(fileName, CRC32);
                         break;
                     case "AOSFiles":
-                        response = VerifiyCRC32ToCheckDownload(fileName, CRC32);
+                        response = VerifyCRC32ToCheckDownload(fileName, CRC32);
                         break;
                     case "ObnovelSuiteRT":
-                        response = VerifiyCRC32ToCheckDownload(fileName, CRC32);
+                        response = VerifyCRC32ToCheckDownload(fileName, CRC32);
                         break;
                     default:
                         response = VerifyingMD5ToCheckDownload(fileName, MD5);
@@ -281,7 +281,7 @@ namespace AlienCommonResources
             return response;
         }
 
-        private bool VerifiyCRC32ToCheckDownload(string fileName, uint CRC32)
+        private bool VerifyCRC32ToCheckDownload(string fileName, uint CRC32)
         {
             if (Report == null)
             {
@@ -353,33 +353,33 @@ namespace AlienCommonResources
             {
                 if (device != null || sn_nsn == NSN)
                 {
-                    Obnovel.PWG4.WS.Client.Clients.UPDWSClient u = new Obnovel.PWG4.WS.Client.Clients.UPDWSClient(AlienGlobals.WS_URL);
-                    string sp = System.IO.Path.Combine(package, "info.upd");
+                    UPDWSClient updClient = new UPDWSClient(AlienGlobals.WS_URL);
+                    string infoFilePath = System.IO.Path.Combine(package, "info.upd");
                     if (sn_nsn == SN)
                     {
-                        string SN_ = device.SerialNumber;
+                        string serialNumber = device.SerialNumber;
                         if (isBoot)
                         {
-                            SN_ = device.SerialNumberBoot;
+                            serialNumber = device.SerialNumberBoot;
                         }
-                        GetUPDLengthSNRequest a = new GetUPDLengthSNRequest()
+                        GetUPDLengthSNRequest request = new GetUPDLengthSNRequest()
                         {
-                            sn = SN_,
-                            package = sp,
+                            sn = serialNumber,
+                            package = infoFilePath,
                             signFile = new FileWS() { Name = "signFile", Data = device.Signature },
                             isBoot = isBoot,
                             fmwVersion = AlienGlobals.ConvertVersionToCheckDownload(device.BOOTVersionForUpdates)
                         };
 
-                        lRet = u.GetUPDLengthSNData(a);
+                        lRet = updClient.GetUPDLengthSNData(request);
                     }
                     else if (sn_nsn == NSN)
                     {
-                        UpdaPackageRequest a = new UpdaPackageRequest()
+                        UpdaPackageRequest request = new UpdaPackageRequest()
                         {
-                            package = sp
+                            package = infoFilePath
                         };
-                        lRet = u.GetUPDLengthNSNData(a);
+                        lRet = updClient.GetUPDLengthNSNData(request);
                     }
                     if (lRet > 0)
                     {
@@ -388,38 +388,38 @@ namespace AlienCommonResources
 
                         if (sn_nsn == SN)
                         {
-                            string SN_ = device.SerialNumber;
+                            string serialNumber = device.SerialNumber;
                             if (isBoot)
                             {
-                                SN_ = device.SerialNumberBoot;
+                                serialNumber = device.SerialNumberBoot;
                             }
-                            GetUPDFileSNRequest a = new GetUPDFileSNRequest()
+                            GetUPDFileSNRequest request = new GetUPDFileSNRequest()
                             {
-                                sn = SN_,
-                                package = sp,
+                                sn = serialNumber,
+                                package = infoFilePath,
                                 signFile = new FileWS() { Name = "signFile", Data = device.Signature },
                                 packageType = null,
                                 isBoot = isBoot,
                                 fmwVersion = AlienGlobals.ConvertVersionToCheckDownload(device.BOOTVersionForUpdates)
                             };
-                            lRet = u.GetUPDFileSNData(a, ref infoFile);
+                            lRet = updClient.GetUPDFileSNData(request, ref infoFile);
                         }
                         else if (sn_nsn == NSN)
                         {
-                            UpdaPackageRequest a = new UpdaPackageRequest()
+                            UpdaPackageRequest request = new UpdaPackageRequest()
                             {
-                                package = sp
+                                package = infoFilePath
                             };
-                            lRet = u.GetUPDFileNSNData(a, ref infoFile);
+                            lRet = updClient.GetUPDFileNSNData(request, ref infoFile);
                         }
                         if (lRet == 0)
                         {
-                            lRet = u.ParseInfoFile(infoFile);
+                            lRet = updClient.ParseInfoFile(infoFile);
 
-                            if (lRet == 0 && u.info_file != null)
+                            if (lRet == 0 && updClient.info_file != null)
                             {
                                 int myVersion = AlienGlobals.ConvertVersionToCheckDownload(version);
-                                int infoFileVersion = int.Parse(u.info_file.Version);
+                                int infoFileVersion = int.Parse(updClient.info_file.Version);
                                 if (myVersion < infoFileVersion)
                                 {
                                     //Controllo per la forza del download
@@ -431,11 +431,11 @@ namespace AlienCommonResources
                                 }
                                 else if (!CheckJustVersion() && myVersion == infoFileVersion)
                                 {
-                                    for (int i = 0; i < u.info_file.FilesList.Count && !thereAreFiles; i++)
+                                    for (int i = 0; i < updClient.info_file.FilesList.Count && !thereAreFiles; i++)
                                     {
-                                        if (CheckSpecificFile(u.info_file.FilesList[i].PathFileName, (myVersion < infoFileVersion)))
+                                        if (CheckSpecificFile(updClient.info_file.FilesList[i].PathFileName, (myVersion < infoFileVersion)))
                                         {
-                                            thereAreFiles = CheckFileAttributeToDownload(u.info_file.FilesList[i].PathFileName, u.info_file.FilesList[i].MD5, u.info_file.FilesList[i].CRC32);
+                                            thereAreFiles = CheckFileAttributeToDownload(updClient.info_file.FilesList[i].PathFileName, updClient.info_file.FilesList[i].MD5, updClient.info_file.FilesList[i].CRC32);
                                         }
                                     }
 
@@ -485,25 +485,25 @@ namespace AlienCommonResources
             {
                 if (device != null || sn_nsn == NSN)
                 {
-                    Obnovel.PWG4.WS.Client.Clients.UPDWSClient u = new Obnovel.PWG4.WS.Client.Clients.UPDWSClient(AlienGlobals.WS_URL);
+                    UPDWSClient updClient = new UPDWSClient(AlienGlobals.WS_URL);
                     if (sn_nsn == SN)
                     {
-                        u.AddFileToUpload("signFile", new FileToUpload("signFile", device.Signature));
+                        updClient.AddFileToUpload("signFile", new FileToUpload("signFile", device.Signature));
                     }
-                    lRet = u.ParseInfoFile(CurrentInfoFile);
+                    lRet = updClient.ParseInfoFile(CurrentInfoFile);
 
-                    if (lRet == 0 && u.info_file != null)
+                    if (lRet == 0 && updClient.info_file != null)
                     {
                         int myVersion = AlienGlobals.ConvertVersionToCheckDownload(version);
-                        int infoFileVersion = int.Parse(u.info_file.Version);
+                        int infoFileVersion = int.Parse(updClient.info_file.Version);
                         bool myVersionIsLess = false;
                         if (myVersion < infoFileVersion)
                         {
                             myVersionIsLess = true;
                         }
-                        int nRet = 0;
+                        int fileProgress = 0;
                         downloadedFiles = new List<DownloadedFiles>();
-                        foreach (Obnovel.PWG4.WS.Client.Clients.UPDWSClient.s_UPDFILEINFO customFile in u.info_file.FilesList)
+                        foreach (Obnovel.PWG4.WS.Client.Clients.UPDWSClient.s_UPDFILEINFO customFile in updClient.info_file.FilesList)
                         {
                             if (myVersionIsLess || CheckFileAttributeToDownload(customFile.PathFileName, customFile.MD5, customFile.CRC32))
                             {
@@ -514,14 +514,14 @@ namespace AlienCommonResources
                                     int Pos = 0;
                                     int Last = 0;
                                     byte[] bData = new byte[customFile.Size];
-                                    string PF = System.IO.Path.Combine(u.info_file.Prod, customFile.Type, customFile.PathFileName);
-                                    bool DownloadInPackages = this.DownloadInPackages();
+                                    string packageFilePath = System.IO.Path.Combine(updClient.info_file.Prod, customFile.Type, customFile.PathFileName);
+                                    bool downloadInPackages = this.DownloadInPackages();
 
-                                    if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.Show("LONGOPERATIONHELPER_PROGRESSBAR", AlienGlobals.GetTranslation("IDS_DOWNLOADING_UPDATE"), !DownloadInPackages, Pos, customFile.Size);
+                                    if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.Show("LONGOPERATIONHELPER_PROGRESSBAR", AlienGlobals.GetTranslation("IDS_DOWNLOADING_UPDATE"), !downloadInPackages, Pos, customFile.Size);
                                     if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.UpdateText(string.Format(AlienGlobals.GetTranslation("IDS_DOWNLOADING_FILE"), Path.GetFileName(customFile.PathFileName)));
                                     else AlienGlobals.connectDeviceEvent.UpdateText(string.Format(AlienGlobals.GetTranslation("IDS_DOWNLOADING_FILE"), Path.GetFileName(customFile.PathFileName)));
 
-                                    if (DownloadInPackages)
+                                    if (downloadInPackages)
                                     {
                                         while ((Last < customFile.Size) && (lRet == 0))
                                         {
@@ -531,33 +531,33 @@ namespace AlienCommonResources
 
                                             if (sn_nsn == SN)
                                             {
-                                                string SN_ = device.SerialNumber;
+                                                string serialNumber = device.SerialNumber;
                                                 if (isBoot)
                                                 {
-                                                    SN_ = device.SerialNumberBoot;
+                                                    serialNumber = device.SerialNumberBoot;
                                                 }
-                                                GetUPDFileSNRequest a = new GetUPDFileSNRequest()
+                                                GetUPDFileSNRequest request = new GetUPDFileSNRequest()
                                                 {
-                                                    sn = SN_,
-                                                    package = PF,
+                                                    sn = serialNumber,
+                                                    package = packageFilePath,
                                                     signFile = new FileWS() { Name = "signFile", Data = device.Signature },
                                                     packageType = "AOSFW",
                                                     isBoot = isBoot,
                                                     fmwVersion = AlienGlobals.ConvertVersionToCheckDownload(device.BOOTVersionForUpdates)
                                                 };
-                                                lRet = u.GetUPDFileSNPackages(a, ref bData, Pos, Last);
+                                                lRet = updClient.GetUPDFileSNPackages(request, ref bData, Pos, Last);
                                             }
                                             else if (sn_nsn == NSN)
                                             {
-                                                UpdaPackageRequest a = new UpdaPackageRequest()
+                                                UpdaPackageRequest request = new UpdaPackageRequest()
                                                 {
-                                                    package = PF
+                                                    package = packageFilePath
                                                 };
-                                                lRet = u.GetUPDFileNSNPackages(a, ref bData, Pos, Last);
+                                                lRet = updClient.GetUPDFileNSNPackages(request, ref bData, Pos, Last);
                                             }
 
                                             Pos = Last;
-                                            if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.UpdateProgressBar((int)Pos);
+                                            if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.UpdateProgressBar(Pos);
                                         }
 
                                         isOK = lRet == 0 && bData != null && bData.Length == customFile.Size;
@@ -566,30 +566,30 @@ namespace AlienCommonResources
                                     {
                                         if (sn_nsn == SN)
                                         {
-                                            string SN_ = device.SerialNumber;
+                                            string serialNumber = device.SerialNumber;
                                             if (isBoot)
                                             {
-                                                SN_ = device.SerialNumberBoot;
+                                                serialNumber = device.SerialNumberBoot;
                                             }
-                                            GetUPDFileSNRequest a = new GetUPDFileSNRequest()
+                                            GetUPDFileSNRequest request = new GetUPDFileSNRequest()
                                             {
-                                                sn = SN_,
-                                                package = PF,
+                                                sn = serialNumber,
+                                                package = packageFilePath,
                                                 signFile = new FileWS() { Name = "signFile", Data = device.Signature },
                                                 packageType = "AOSFW",
                                                 isBoot = isBoot,
                                                 fmwVersion = AlienGlobals.ConvertVersionToCheckDownload(device.BOOTVersionForUpdates)
                                             };
-                                            lRet = u.GetUPDFileSNData(a, ref bData);
+                                            lRet = updClient.GetUPDFileSNData(request, ref bData);
                                         }
                                         else if (sn_nsn == NSN)
                                         {
-                                            UpdaPackageRequest a = new UpdaPackageRequest()
+                                            UpdaPackageRequest request = new UpdaPackageRequest()
                                             {
-                                                package = PF
+                                                package = packageFilePath
                                             };
 
-                                            lRet = u.GetUPDFileNSNData(a, ref bData);
+                                            lRet = updClient.GetUPDFileNSNData(request, ref bData);
                                         }
 
                                         isOK = lRet == 0 && bData != null;
@@ -597,9 +597,9 @@ namespace AlienCommonResources
 
                                     if (isOK)
                                     {
-                                        string FD = GetFileDirectory(customFile.PathFileName);
+                                        string fileDirectory = GetFileDirectory(customFile.PathFileName);
 
-                                        if (!string.IsNullOrEmpty(FD))
+                                        if (!string.IsNullOrEmpty(fileDirectory))
                                         {
                                             if (!CurrentPackageSaveFileOnDisk())
                                             {
@@ -609,12 +609,12 @@ namespace AlienCommonResources
                                             }
                                             else
                                             {
-                                                string targetPath = System.IO.Path.Combine(FD, customFile.PathFileName);
-                                                if (IsPathInsideDirectory(FD, targetPath))
+                                                string targetPath = System.IO.Path.Combine(fileDirectory, customFile.PathFileName);
+                                                if (IsPathInsideDirectory(fileDirectory, targetPath))
                                                 {
-                                                    if (!Directory.Exists(Path.Combine(FD, Path.GetDirectoryName(customFile.PathFileName))))
+                                                    if (!Directory.Exists(Path.Combine(fileDirectory, Path.GetDirectoryName(customFile.PathFileName))))
                                                     {
-                                                        Directory.CreateDirectory(Path.Combine(FD, Path.GetDirectoryName(customFile.PathFileName)));
+                                                        Directory.CreateDirectory(Path.Combine(fileDirectory, Path.GetDirectoryName(customFile.PathFileName)));
                                                     }
 
                                                     System.IO.File.WriteAllBytes(targetPath, bData);
@@ -630,7 +630,7 @@ namespace AlienCommonResources
                                     }
                                 }
                             }
-                            if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.UpdateProgressBar(nRet++);
+                            if (caller == AlienGlobals.DESTINATION_LONG_OPERATION_HELPER) AlienGlobals.longOperationHelper.UpdateProgressBar(fileProgress++);
                             // The first file that fails ends the download with its code.
                             if (lRet != 0) break;
                         }

@@ -10,10 +10,10 @@ namespace AlienCommonResources
     {
         public string name { get; set; }
         public byte[] content { get; set; }
-        public FileToCompress(string n, byte[] c)
+        public FileToCompress(string name, byte[] content)
         {
-            name = n;
-            content = c;
+            this.name = name;
+            this.content = content;
         }
     }
 
@@ -48,15 +48,15 @@ namespace AlienCommonResources
         public List<FileToCompress> UnZipToMemory(byte[] arr)
         {
             List<FileToCompress> list = new List<FileToCompress>();
-            using (MemoryStream s = new MemoryStream(arr))
+            using (MemoryStream zipStream = new MemoryStream(arr))
             {
-                using (ZipFile z = ZipFile.Read(s))
+                using (ZipFile zip = ZipFile.Read(zipStream))
                 {
-                    foreach (ZipEntry e in z)
+                    foreach (ZipEntry entry in zip)
                     {
-                        MemoryStream m = new MemoryStream();
-                        e.Extract(m);
-                        list.Add(new FileToCompress(e.FileName, m.ToArray()));
+                        MemoryStream entryStream = new MemoryStream();
+                        entry.Extract(entryStream);
+                        list.Add(new FileToCompress(entry.FileName, entryStream.ToArray()));
                     }
                 }
             }
@@ -88,17 +88,17 @@ namespace AlienCommonResources
         }
         public void ZippaFileWithPassword(byte[] DataToAdd, string ZipName, string FileNameOnZip, string Password)
         {
-            using (ZipFile zip3 = new ZipFile(ZipName))
+            using (ZipFile zip = new ZipFile(ZipName))
             {
-                zip3.UseZip64WhenSaving = Zip64Option.AsNecessary;
-                zip3.ParallelDeflateThreshold = -1; // turn off parallel deflate
-                var ze = zip3.UpdateEntry(FileNameOnZip, DataToAdd);
+                zip.UseZip64WhenSaving = Zip64Option.AsNecessary;
+                zip.ParallelDeflateThreshold = -1; // turn off parallel deflate
+                var ze = zip.UpdateEntry(FileNameOnZip, DataToAdd);
                 if (Password != null && !"".Equals(Password))
                 {
                     ze.Encryption = EncryptionAlgorithm.WinZipAes256;
                     ze.Password = Password;
                 }
-                zip3.Save();
+                zip.Save();
             }
         }
 
@@ -135,8 +135,7 @@ namespace AlienCommonResources
 
                 if (zip.Count > 5)
                 {
-                    string firstFileName = "";
-                    firstFileName = GetOldestFileNameInZip(zip);
+                    string firstFileName = GetOldestFileNameInZip(zip);
                     if (zip.ContainsEntry(firstFileName))
                     {
                         zip.RemoveEntry(firstFileName);

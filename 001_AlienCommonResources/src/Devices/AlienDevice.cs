@@ -221,7 +221,7 @@ namespace AlienCommonResources.Devices
         /// <summary>Starts the thread that polls the device once it is registered.</summary>
         public void OnRegistration()
         {
-            m_wakeUpThread ??= new WakeUpThread { WaitMassageToSW = true };
+            m_wakeUpThread ??= new WakeUpThread { WaitMessageToSW = true };
         }
 
         public void HasToGetTemperature(bool i_getTemperature) => m_wakeUpThread?.SetTemperaturePresent(i_getTemperature);

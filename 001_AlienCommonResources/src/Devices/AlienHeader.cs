@@ -73,8 +73,8 @@ namespace AlienCommonResources.Devices {
       alienHeaderInfo.length = LenHeader;
     }
 
-    public void SetCrcAlienHeaderInfo(UInt32 CrcnHeader) {
-      alienHeaderInfo.crc = CrcnHeader;
+    public void SetCrcAlienHeaderInfo(UInt32 CrcHeader) {
+      alienHeaderInfo.crc = CrcHeader;
     }
 
 
@@ -91,7 +91,7 @@ namespace AlienCommonResources.Devices {
     }
 
     /// <summary>
-    /// Must run before LoadAlienHeaderWthFile, which reads the version, length and CRC stored here.
+    /// Must run before LoadAlienHeaderWithFile, which reads the version, length and CRC stored here.
     /// Any exception, such as a buffer shorter than the marker plus the 22-byte info block, returns
     /// false.
     /// </summary>
@@ -111,8 +111,8 @@ namespace AlienCommonResources.Devices {
           // The fields are read little-endian from the start of the info block: version at offset
           // 0, length at 2 and CRC at 6. The last 12 bytes are not read.
           SetVersionAlienHeaderInfo(AlienGlobals.GetWordLH(tmp, 0));
-          SetLenAlienHeaderInfo((uint)AlienGlobals.GetDWordLH(tmp, 2));
-          SetCrcAlienHeaderInfo((uint)AlienGlobals.GetDWordLH(tmp, 6));
+          SetLenAlienHeaderInfo(AlienGlobals.GetDWordLH(tmp, 2));
+          SetCrcAlienHeaderInfo(AlienGlobals.GetDWordLH(tmp, 6));
           Result = true;
         }
       } catch (Exception ex) {
@@ -127,7 +127,7 @@ namespace AlienCommonResources.Devices {
     /// stored CRC before any field is decoded. The data part is checked afterwards against the CRC
     /// text held in field 26.
     /// </summary>
-    public bool LoadAlienHeaderWthFile(byte[] i_fileWithHeader) {
+    public bool LoadAlienHeaderWithFile(byte[] i_fileWithHeader) {
       bool Result = false;
       try {
         byte[] bHeader = new byte[GetLenAlienHeaderInfo()];
@@ -268,12 +268,10 @@ namespace AlienCommonResources.Devices {
     }
 
     /// <summary>
-    /// Valid only after a successful LoadAlienHeaderWthFile. Before that, fileWithHeader is null
+    /// Valid only after a successful LoadAlienHeaderWithFile. Before that, fileWithHeader is null
     /// and the copy throws.
     /// </summary>
     public byte[] GetData() {
-      int headerInfoSize = Marshal.SizeOf(typeof(AlienHeaderInfo));
-
       byte[] ret = new byte[DataSize];
       Array.Copy(fileWithHeader, (int)GetLenAlienHeaderInfo(), ret, 0, ret.Length);
       return ret;
@@ -330,16 +328,16 @@ namespace AlienCommonResources.Devices {
     /// AlienGlobals.GetTranslation.
     /// </summary>
     private static Dictionary<int, string> HeaderFields = new Dictionary<int, string>() {
-        { 4, IDS_HW_NUMBER }, 
-        { 5, IDS_SW_NUMBER },
-        { 8, IDS_VIN_NUMBER },
-        { 9, IDS_VER_SW }, 
-        {11, IDS_RICAMBIO },
-        {12, IDS_MOTORE },
-        {10, IDS_VER_HW }, 
-        {13, IDS_UPDATESW}, 
-        {14, IDS_IMPIANTO}, 
-        {24, IDS_IMPIANTO},
+        { FILEINFO_HARDWARE, IDS_HW_NUMBER }, 
+        { FILEINFO_SOFTWARE, IDS_SW_NUMBER },
+        { FILEINFO_TELAIO, IDS_VIN_NUMBER },
+        { FILEINFO_VERSOFTWARE, IDS_VER_SW }, 
+        { FILEINFO_RICAMBIO, IDS_RICAMBIO },
+        { FILEINFO_MOTORE, IDS_MOTORE },
+        { FILEINFO_VERHARDWARE, IDS_VER_HW }, 
+        { FILEINFO_UPDATESW, IDS_UPDATESW}, 
+        { FILEINFO_IMPIANTO, IDS_IMPIANTO}, 
+        { FILEINFO_NOTES, IDS_IMPIANTO},
     };
 
 
@@ -348,21 +346,21 @@ namespace AlienCommonResources.Devices {
     /// PRT, serial, customer, group and PRT version fields to the ones listed in HeaderFields.
     /// </summary>
     private static Dictionary<int, string> HeaderFields_AD = new Dictionary<int, string>() {
-        { 0, "PRT" }, // FILEINFO_PRTNAME,
-        { 4, "HW" }, // FILEINFO_HARDWARE,
-        { 5, "SW" }, // FILEINFO_SOFTWARE,
-        { 8, "VIN" }, // FILEINFO_TELAIO,
-        { 9, "SW Ver." }, // FILEINFO_VERSOFTWARE,
-        {11, "Spare" }, //FILEINFO_RICAMBIO
-        {12, "Engine"}, //FILEINFO_MOTORE
-        {10, "HW Ver."}, // FILEINFO_VERHARDWARE, 
-        {13, "SW upg."}, //FILEINFO_UPDATESW 
-        {14, "System"}, // FILEINFO_IMPIANTO
-        {18, "SN"}, // FILEINFO_SERIALE    
-        {16, "Customer Code"}, //FILEINFO_CODICECLIENTE
-        {17, "Group Code"}, //FILEINFO_CODICEGRUPPO
-        {1, "PRT Version"}, // FILEINFO_PRTVERSION
-        {24, "Note"}, // FILEINFO_NOTES
+        { FILEINFO_PRTNAME, "PRT" },
+        { FILEINFO_HARDWARE, "HW" },
+        { FILEINFO_SOFTWARE, "SW" },
+        { FILEINFO_TELAIO, "VIN" },
+        { FILEINFO_VERSOFTWARE, "SW Ver." },
+        { FILEINFO_RICAMBIO, "Spare" },
+        { FILEINFO_MOTORE, "Engine" },
+        { FILEINFO_VERHARDWARE, "HW Ver." },
+        { FILEINFO_UPDATESW, "SW upg." },
+        { FILEINFO_IMPIANTO, "System" },
+        { FILEINFO_SERIALE, "SN" },
+        { FILEINFO_CODCLIENTE, "Customer Code" },
+        { FILEINFO_CODGRUPPO, "Group Code" },
+        { FILEINFO_PRTVERSION, "PRT Version" },
+        { FILEINFO_NOTES, "Note" },
     };
   }
 }

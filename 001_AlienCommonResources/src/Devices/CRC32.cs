@@ -63,7 +63,7 @@ namespace AlienCommonResources.Devices
 
                 for (UInt32 j = 0; j < 8; j++)
                 {
-                    _arrTable[i] = (_arrTable[i] << 1) ^ ((UInt32)((_arrTable[i] & (UInt32)0x80000000) != 0 ? nPolynomial : 0));
+                    _arrTable[i] = (_arrTable[i] << 1) ^ ((_arrTable[i] & 0x80000000) != 0 ? nPolynomial : 0);
                 }
 
                 _arrTable[i] = Reflect(_arrTable[i], 32);

@@ -159,12 +159,12 @@ namespace AlienCommonResources.Devices
             ResultCode resultCode = new ResultCode(0);
             AlienGlobals.connectDeviceEvent.UpdateProgressBar(++AlienGlobals.connectDeviceEvent.ProgressBarValue);
             int tryNum = 1;
-            bool laungedOk = false;
-            bool notExitExc = false;
+            bool launchedOk = false;
+            bool aosRecovered = false;
 
             AlienGlobals.WriteLog("Entro in StartAOS");
 
-            // The outer loop makes at most 3 attempts and stops early only when laungedOk is set.
+            // The outer loop makes at most 3 attempts and stops early only when launchedOk is set.
             // Each attempt reads which sessions are present, BOOT and/or AOS, with their states.
             // If GetPresentWithStatus fails, the attempt is used up with no wait.
             do
@@ -210,15 +210,14 @@ namespace AlienCommonResources.Devices
                             }
                             else
                             {
-                                // The name is misleading: setting this to true after a successful
-                                // recovery skips ChangeSession below, because RecoveryAOS already
-                                // reinitialised the device. The flag is never reset, so it also
-                                // skips ChangeSession on later attempts.
-                                notExitExc = true;
+                                // A successful recovery skips ChangeSession below, because
+                                // RecoveryAOS already reinitialised the device. The flag is never
+                                // reset, so it also skips ChangeSession on later attempts.
+                                aosRecovered = true;
                             }
                         }
 
-                        if (!notExitExc)
+                        if (!aosRecovered)
                         {
                             resultCode = tempDevice.ChangeSession(OSType.LAUNCH_APP);
                             AlienGlobals.WriteLog("ChangeSession (1) con resultCode: " + resultCode);
@@ -244,7 +243,7 @@ namespace AlienCommonResources.Devices
                         Console.WriteLine(DateTime.Now.ToString("HH:mm:ss:fff") + " aos");
                         // If AOS is missing from the map, TryGetValue leaves the default value 0,
                         // which then falls into the else branch as an ordinary ready check.
-                        DeviceCommunication.DeviceCommunication.PresentStates presentState = 0;
+                        PresentStates presentState = 0;
                         presentsMap.TryGetValue(Presents.AOS, out presentState);
                         AlienGlobals.WriteLog("Stato AOS: " + presentState);
 
@@ -254,7 +253,7 @@ namespace AlienCommonResources.Devices
                             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss:fff") + " reset");
 
                             // The reset result is discarded. The 1 s pause gives the device time
-                            // to come back before ChangeSession. laungedOk stays false, so the
+                            // to come back before ChangeSession. launchedOk stays false, so the
                             // next outer attempt must confirm that AOS is ready.
                             resultCode = tempDevice.DeviceReset();
                             System.Threading.Thread.Sleep(1000);
@@ -266,10 +265,10 @@ namespace AlienCommonResources.Devices
                             AlienGlobals.WriteLog("Sono in NEED_BACK_MAIN_MENU");
                             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss:fff") + " backMainMenu");
 
-                            // laungedOk is set whatever ExitBootMode returns. A failure is still
+                            // launchedOk is set whatever ExitBootMode returns. A failure is still
                             // caught by the resultCode check after the loop.
                             resultCode = tempDevice.ExitBootMode();
-                            laungedOk = true;
+                            launchedOk = true;
                             AlienGlobals.WriteLog("ExitBootMode con resultCode: " + resultCode);
                         }
                         else
@@ -294,7 +293,7 @@ namespace AlienCommonResources.Devices
                                 AlienGlobals.WriteLog("ReadyToReceive con resultCode: " + resultCode);
                                 if (resultCode.ResultCodeIsCorrect())
                                 {
-                                    laungedOk = true;
+                                    launchedOk = true;
                                 }
                                 else
                                 {
@@ -307,7 +306,7 @@ namespace AlienCommonResources.Devices
                 }
                 tryNum = tryNum + 1;
             }
-            while (laungedOk == false && tryNum <= 3);
+            while (launchedOk == false && tryNum <= 3);
 
             // Both messages can be shown for one failure: the connection error here and the launch
             // error in the else branch further down.
@@ -318,7 +317,7 @@ namespace AlienCommonResources.Devices
 
             // Each success step adds 1 to the bar: one on entry, one before InitializeDevice and
             // one after it, so 3 in total.
-            if (resultCode.ResultCodeIsCorrect() && laungedOk)
+            if (resultCode.ResultCodeIsCorrect() && launchedOk)
             {
                 AlienGlobals.connectDeviceEvent.UpdateProgressBar(++AlienGlobals.connectDeviceEvent.ProgressBarValue);
                 resultCode = tempDevice.InitializeDevice();
@@ -382,21 +381,19 @@ namespace AlienCommonResources.Devices
                         else
                         {
                             // Going from several devices to one: if the remaining device is the
-                            // one at DeviceLocID, nothing is done. The variable name is the
-                            // reverse of its meaning, because true keeps the current connection.
-                            // Otherwise the first registered device is dropped and the pages are
-                            // reset before reconnecting.
+                            // one at DeviceLocID, nothing is done. Otherwise the first registered
+                            // device is dropped and the pages are reset before reconnecting.
                             AlienGlobals.ConnectDevicesNum = DevicesIdx.Count;
-                            bool needToDisconnect = false;
+                            bool currentDeviceListed = false;
                             for (int i = 0; i < DevicesIdx.Count; i++)
                             {
                                 if (DevicesIdx[i] == AlienGlobals.DeviceLocID)
                                 {
-                                    needToDisconnect = true;
+                                    currentDeviceListed = true;
                                 }
                             }
 
-                            if (!needToDisconnect)
+                            if (!currentDeviceListed)
                             {
                                 if (connectedDevices.Count > 0)
                                 {
@@ -452,7 +449,7 @@ namespace AlienCommonResources.Devices
         /// <param name="tempDevice">Alien device</param>  
         public void SetCanRecod(AlienDevice tempDevice)
         {
-            int testRecod = tempDevice.GetDeviceCanRecod();
+            tempDevice.GetDeviceCanRecod();
         }
 
         /// <summary>  
@@ -461,8 +458,8 @@ namespace AlienCommonResources.Devices
         /// <param name="tempDevice">Alien device</param>  
         public void SetDeviceMacs(AlienDevice tempDevice)
         {
-            string str = string.Empty;
-            int test = tempDevice.GetMACs(ref str);
+            string macs = string.Empty;
+            tempDevice.GetMACs(ref macs);
         }
 
         /// <summary>  
@@ -586,12 +583,12 @@ namespace AlienCommonResources.Devices
                             if (resultCode.ResultCodeIsCorrect())
                             {
                                 SubscriptionResult? subscriptionResult = null;
-                                // -887 is the value treated here as lost internet. In that case
-                                // the device is not stored as the current device, and -887 is
-                                // returned, so registration fails.
-                                if (i_device.GetDeviceSubscription(ref subscriptionResult) == -887)
+                                // Lost internet: the device is not stored as the current
+                                // device, and SERVICE_UNREACHABLE is returned, so registration
+                                // fails.
+                                if (i_device.GetDeviceSubscription(ref subscriptionResult) == AlienDevice.SERVICE_UNREACHABLE)
                                 {
-                                    resultCode = new ResultCode(-887);
+                                    resultCode = new ResultCode(AlienDevice.SERVICE_UNREACHABLE);
                                     MessageBox.Show(AlienGlobals.GetTranslation("IDS_INTERNET_EXIT_ERROR"));
                                 }
                                 else
@@ -944,9 +941,7 @@ namespace AlienCommonResources.Devices
             AlienGlobals.WriteLog("ExportLogUpdateBOOT");
             try
             {
-                ResultCode resultCode = null;
-
-                resultCode = i_device.SetCommand(2304u, 1, 0);
+                ResultCode resultCode = i_device.SetCommand(2304u, 1, 0);
 
                 if (resultCode.ResultCodeIsCorrect())
                 {

@@ -12,17 +12,17 @@ namespace AlienCommonResources.Devices
     {
         protected Boolean SeedKeyPresent;
         protected Boolean TemperaturePresent;
-        public Boolean WaitMassageToSW;
+        public Boolean WaitMessageToSW;
         public UInt32 WaitMessageToSW_Message;
         protected Int32 Timeout = 0;
 
         protected volatile Boolean StoppedThread = false;
-        protected Thread T = null;
+        protected Thread WorkerThread = null;
 
         public WakeUpThread()
         {
-            this.T = new Thread(DoWork);
-            this.T.Start();
+            this.WorkerThread = new Thread(DoWork);
+            this.WorkerThread.Start();
         }
 
         public void SetSeedKeyPresent(Boolean SeedKeyPres)
@@ -53,7 +53,7 @@ namespace AlienCommonResources.Devices
                         this.SeedKeyPresent = false;
                 }
 
-                else if (this.WaitMassageToSW)
+                else if (this.WaitMessageToSW)
                 {
 					try
 					{
@@ -92,7 +92,7 @@ namespace AlienCommonResources.Devices
         public void RequestStop()
         {
             this.StoppedThread = true;
-            this.T.Join();
+            this.WorkerThread.Join();
         }
     }
 }

@@ -300,7 +300,7 @@ namespace Alien.Tests.Common
             try
             {
                 object poller = typeof(AlienDevice).GetField("m_wakeUpThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Device);
-                var thread = (Thread)typeof(WakeUpThread).GetField("T", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poller);
+                var thread = (Thread)typeof(WakeUpThread).GetField("WorkerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(poller);
                 manager.Terminate();
                 Assert.False(thread.IsAlive);
                 float temperature = 0;

@@ -195,7 +195,7 @@ namespace Alien.Tests.Common
             byte[] file = AlienFile(data);
             Assert.True(header.LoadAlienHeaderInfo(file));
             Assert.Equal((0x0100, 864u), (header.GetVersionAlienHeaderInfo(), header.GetLenAlienHeaderInfo()));
-            Assert.True(header.LoadAlienHeaderWthFile(file));
+            Assert.True(header.LoadAlienHeaderWithFile(file));
             Assert.Equal(data, header.GetData());
             Assert.Equal(("0281012345", "12AB", ""), (header.GetField(AlienHeader.FILEINFO_HARDWARE), header.GetField(AlienHeader.FILEINFO_SOFTWARE), header.GetField(AlienHeader.FILEINFO_TELAIO)));
             Assert.Contains("Hardware number: 0281012345\r\n", header.GetHeader());
@@ -203,7 +203,7 @@ namespace Alien.Tests.Common
             Assert.Contains("PRT: PRT100\r\n", header.GetHeader_AD());
             var shortNotes = new AlienHeader();
             byte[] shortFile = AlienFile(data, notes: "NT");
-            Assert.True(shortNotes.LoadAlienHeaderInfo(shortFile) && shortNotes.LoadAlienHeaderWthFile(shortFile));
+            Assert.True(shortNotes.LoadAlienHeaderInfo(shortFile) && shortNotes.LoadAlienHeaderWithFile(shortFile));
             Assert.DoesNotContain("Recognized", shortNotes.GetHeader());
             Assert.DoesNotContain("Riconosciuto", shortNotes.GetHeader_AD());
 
@@ -211,7 +211,7 @@ namespace Alien.Tests.Common
             {
                 var other = new AlienHeader();
                 Assert.True(other.LoadAlienHeaderInfo(broken));
-                Assert.False(other.LoadAlienHeaderWthFile(broken));
+                Assert.False(other.LoadAlienHeaderWithFile(broken));
             }
             Assert.False(new AlienHeader().LoadAlienHeaderInfo(Encoding.ASCII.GetBytes("NOT_ALIEN_FILE_AT_ALL_________________")));
             Assert.False(new AlienHeader().LoadAlienHeaderInfo(new byte[5]));
