@@ -13,9 +13,9 @@ namespace AlienProgramming.Pages
     {
         public string message { get; set; }
 
-        public DeviceMessaggeObject(string m)
+        public DeviceMessaggeObject(string message)
         {
-            this.message = m;
+            this.message = message;
         }
 
         /// <summary>

@@ -97,7 +97,7 @@ namespace AlienProgramming.Pages
                 e.Handled = true;
             }
         }
-        private void Button_MinMax_Click(object sender, RoutedEventArgs e)
+        private void Button_Minimize_Click(object sender, RoutedEventArgs e)
         {
             this.WindowState = WindowState.Minimized;
         }
@@ -110,12 +110,12 @@ namespace AlienProgramming.Pages
             // il metodo si occupa di riportare la finestra alla forma iniziale, oppure di massimizzarla.
             if (this.WindowState == WindowState.Maximized)
             {
-                MinimizeWindow();
+                RestoreWindow();
             }
             else
                 MaximizeWindow();
         }
-        private void MinimizeWindow()
+        private void RestoreWindow()
         {
             // Restoring resets to the size declared in the XAML and re-centres on the screen the
             // window is on now, not the primary one.
@@ -124,7 +124,7 @@ namespace AlienProgramming.Pages
             WindowState = WindowState.Normal;
             CenterWindow(this, GetCurrentScreen(this));
         }
-        public static void CenterWindow(Window w, Forms.Screen screen = null)
+        public static void CenterWindow(Window window, Forms.Screen screen = null)
         {
             // By default center the window on the Primary screen if not provided
             if (screen == null)
@@ -135,12 +135,12 @@ namespace AlienProgramming.Pages
             var intTop = screen.Bounds.Top;
             var intLeft = screen.Bounds.Left;
 
-            w.Left = PixelsToPoints((int)(intLeft + (monitorWidth - PointsToPixels(w.Width, "X")) / 2), "X");
+            window.Left = PixelsToPoints((int)(intLeft + (monitorWidth - PointsToPixels(window.Width, "X")) / 2), "X");
             // The centre is computed in physical pixels of the target screen and then converted
             // back to WPF units, because Screen.Bounds is in pixels while Left/Top/Width/Height
             // are device-independent. Example: a 1920-pixel-wide screen, a 960-unit window at
             // scale 1.0 gives Left = (1920 - 960) / 2 = 480.
-            w.Top = PixelsToPoints((int)(intTop + (monitorHeight - PointsToPixels(w.Height, "Y")) / 2), "Y");
+            window.Top = PixelsToPoints((int)(intTop + (monitorHeight - PointsToPixels(window.Height, "Y")) / 2), "Y");
         }
         public Forms.Screen GetCurrentScreen(Window window)
         {
@@ -148,9 +148,7 @@ namespace AlienProgramming.Pages
             // monitor holding most of the window.
             var windowInteropHelper = new System.Windows.Interop.WindowInteropHelper(window);
 
-            var screen = Forms.Screen.FromHandle(windowInteropHelper.Handle);
-
-            return screen;
+            return Forms.Screen.FromHandle(windowInteropHelper.Handle);
         }
 
         public static double PixelsToPoints(int pixels, string direction)

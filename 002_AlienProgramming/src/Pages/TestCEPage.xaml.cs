@@ -192,8 +192,8 @@ namespace AlienProgramming.Pages
                                 // The buffer is reset to null before each read, so a failed read
                                 // cannot leave the previous contents to be compared.
                                 memory = null;
-                                var externalFlasRead = device.ReadFlash(ref memory, true);
-                                if (!externalFlasRead.ResultCodeIsCorrect())
+                                var externalFlashRead = device.ReadFlash(ref memory, true);
+                                if (!externalFlashRead.ResultCodeIsCorrect())
                                     this.IncrementaContatore(textBox_CAN_KO);
 
                                 else if (FileCompare(memory, fileToCheck))
@@ -208,8 +208,8 @@ namespace AlienProgramming.Pages
                                 if ("boot" == protocol)
                                 {
                                     memory = null;
-                                    var eepromRest = device.ReadEeprom(ref memory, true);
-                                    if (!eepromRest.ResultCodeIsCorrect())
+                                    var eepromRes = device.ReadEeprom(ref memory, true);
+                                    if (!eepromRes.ResultCodeIsCorrect())
                                         this.IncrementaContatore(textBox_BDM_KO);
 
                                     else if (FileCompare(memory, fileToCheck))
@@ -310,8 +310,8 @@ namespace AlienProgramming.Pages
             {
                 firstProgressBar.Value = firstProgressValue;
                 // For example, a value of 30 with a maximum of 100 shows "30%".
-                var v = firstProgressValue / (float)firstProgressBar.Maximum * 100.0f;
-                firstProgressBarText.Text = String.Format("{0}%", v);
+                var percent = firstProgressValue / (float)firstProgressBar.Maximum * 100.0f;
+                firstProgressBarText.Text = String.Format("{0}%", percent);
                 // The text colour switches to white once the second bar passes 45, but it is only
                 // re-evaluated when the first bar is updated.
                 if (secondProgressBar.Value > 45)
@@ -326,15 +326,15 @@ namespace AlienProgramming.Pages
 
         }
 
-        private void SetOperationProgressText(string t)
+        private void SetOperationProgressText(string text)
         {
             if (!this.Dispatcher.CheckAccess()) // CheckAccess returns true if you're on the dispatcher thread
             {
-                this.Dispatcher.Invoke(() => SetOperationProgressText(t));
+                this.Dispatcher.Invoke(() => SetOperationProgressText(text));
             }
             else
             {
-                textBox_operationInProgress.Content = t;
+                label_operationInProgress.Content = text;
             }
         }
         private void ResetContatori()
