@@ -88,9 +88,7 @@ namespace Obnovel.Libraries.APILib
                 rng.GetBytes(buffer);
             }
             // Transform the buffer in a Base64 encoded string
-            var challenge = Convert.ToBase64String(buffer);
-
-            return challenge;
+            return Convert.ToBase64String(buffer);
         }
     }
 }
