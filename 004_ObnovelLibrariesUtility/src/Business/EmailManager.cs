@@ -19,11 +19,10 @@ namespace Obnovel.Libraries.Utility.Business
         public void SendEmail(string i_from, string i_fromName,  IEnumerable<string> i_to, string i_subject, string i_cc, string i_bcc, string i_plainText, string i_htmlText, string i_footer, EmailComposerConfiguration i_configuration, IEnumerable<LinkedResource> i_linkedResources, IEnumerable<Attachment> i_attachments, bool i_applySignature = true)
         {
             using var message = new MailMessage();
-            string htmldoc = "";
             // The signature template has one {0} placeholder, and i_footer fills it. Literal
             // braces added to the template would make string.Format throw.
             string signature = i_applySignature ? string.Format(GetDefaultSignature(), i_footer) : "";            
-            htmldoc = GetHtmlDocument(i_htmlText, signature);
+            string htmldoc = GetHtmlDocument(i_htmlText, signature);
 
             //************************************************
             // MESSAGE BODY
@@ -104,7 +103,7 @@ namespace Obnovel.Libraries.Utility.Business
         /// </summary>
         private string GetDefaultSignature()
         {
-            string signature = @"<br/><br/>
+            return @"<br/><br/>
                     <p class=MsoNormal><b><span lang=EN-US style='font-size:12.0pt;color:#595959;mso-fareast-language:IT'>Obnovel S.r.l. - Societ&agrave; unipersonale<o:p></o:p></span></b></p>" +
                     @"    <br/>
                     <p class=MsoNormal><span style='color:#1F497D;mso-fareast-language:IT'><img width=200 height=20 style='width:2.0833in;height:.2083in' id=""Immagine_x0020_2"" src=""cid:obnovel-icon.jpg@obnovel"" alt=""obnovel""></span></p>" +
@@ -119,8 +118,6 @@ namespace Obnovel.Libraries.Utility.Business
                                        <a href=""https://www.youtube.com/channel/CHANNEL_ID""><span style='font-size:12.0pt;font-family:Lato;color:#595959;mso-fareast-language:IT;text-decoration:none'><img border=0 width=32 height=32 style='width:.3333in;height:.3333in' id=""Immagine_x0020_7"" src=""cid:youtube-icon.jpg@obnovel"" alt=youtube></span></a>&nbsp;</p>
                   <br/>  <p class=MsoNormal><span lang=EN-GB style='font-size:9.0pt;color:#7F7F7F;mso-fareast-language:IT'>{0}</span></p>
                      ";
-
-            return signature;
         }
 
         /// <summary>
@@ -129,10 +126,9 @@ namespace Obnovel.Libraries.Utility.Business
         /// </summary>
         private string GetHtmlDocument(string i_htmltext, string i_signature)
         {
-            string htmldoc = "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\"> " +
+            return "<!DOCTYPE HTML PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\" \"http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd\"> " +
                 "<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=iso-8859-1\">" + GetEmailCSS() + "</head> " +
                 "<body>" + i_htmltext + i_signature + "</body></html>";
-            return htmldoc;
         }
 
         private string GetEmailCSS()
@@ -280,7 +276,7 @@ namespace Obnovel.Libraries.Utility.Business
                 return false;
             try
             {
-                var email = new System.Net.Mail.MailAddress(i_emailAddress);
+                new System.Net.Mail.MailAddress(i_emailAddress);
                 return true;
             }
             catch (System.Exception)

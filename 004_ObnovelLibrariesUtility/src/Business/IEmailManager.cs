@@ -11,7 +11,7 @@ namespace Obnovel.Libraries.Utility.Business
         /// signature is applied.
         /// </summary>
         void SendEmail(string i_from, string i_fromName,  IEnumerable<string> i_to, string i_subject, string i_cc, string i_bcc, string i_plainText,
-            string i_htmlText, string i_footer, EmailComposerConfiguration i_configuration, IEnumerable<LinkedResource> i_linkedresources = null, IEnumerable<Attachment> i_attachments = null, bool i_applySignature = true);
+            string i_htmlText, string i_footer, EmailComposerConfiguration i_configuration, IEnumerable<LinkedResource> i_linkedResources = null, IEnumerable<Attachment> i_attachments = null, bool i_applySignature = true);
 
         bool IsEmailAddressValid(string i_emailAddress);
 

@@ -68,9 +68,7 @@ namespace Obnovel.Libraries.Utility.FileSystem {
             var files = Directory.EnumerateFiles(i_directoryPath, "*.*",
                 i_recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
 
-            var sz = files.Sum(file => GetFileSize(file));
-
-            return sz;
+            return files.Sum(file => GetFileSize(file));
         }
 
         public static long GetFileSize(string i_filePath) {

@@ -85,9 +85,7 @@ namespace Obnovel.Libraries.Utility.Localization {
 
             // Every string is stamped with the requested culture, including text that came from
             // the default or language file.
-            List<LocalizedString> val = localizedStrings.Select(kvp => new LocalizedString(culture, kvp.Key, kvp.Value)).ToList();
-            IEnumerable<LocalizedString> ret = val;
-            return ret;
+            return localizedStrings.Select(kvp => new LocalizedString(culture, kvp.Key, kvp.Value)).ToList();
         }
     }
 }
