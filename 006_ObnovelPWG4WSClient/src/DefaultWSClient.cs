@@ -153,7 +153,7 @@ namespace Obnovel.PWG4.WS.Client
                 // Five minutes allows for slow server work. The client is fresh, so Timeout can
                 // still be changed before its first request.
                 client.Timeout = TimeSpan.FromMinutes(5);
-                resp = client.PostAsync($"{URI}", Data).GetAwaiter().GetResult();
+                resp = client.PostAsync(URI, Data).GetAwaiter().GetResult();
             }
             catch
             {

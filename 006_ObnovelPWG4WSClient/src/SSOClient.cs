@@ -32,12 +32,11 @@ namespace Obnovel.PWG4.WS.Client
 						responseMessage = PerformPostReq(string.Format("{0}/SSORegistration/generate-sso-token", m_serverURL), client, body);
 						if (responseMessage.IsSuccessStatusCode)
 						{
-							// Despite the variable name, this body is JSON for the response
-							// object, not base64, so its quotes must stay.
-							var base64File = responseMessage.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+							// This body is JSON for the response object, so its quotes must stay.
+							var responseJson = responseMessage.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 							// A literal null body deserializes to null, which is returned with
 							// result 0.
-							data_out = JsonConvert.DeserializeObject<SSORegistrationResponse>(base64File);
+							data_out = JsonConvert.DeserializeObject<SSORegistrationResponse>(responseJson);
 						}
 						else
 						{

@@ -149,7 +149,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
         /// Returns 0 with the deserialized object on success; the body is full JSON here, so no
         /// quote stripping is done.
         /// </summary>
-        public int GetVRFileeData(GetVRFileRequest getVRFileRequest, ref VRFileObject vrFile)
+        public int GetVRFileData(GetVRFileRequest getVRFileRequest, ref VRFileObject vrFile)
         {
             int ret = -999;
 
@@ -391,9 +391,9 @@ namespace Obnovel.PWG4.WS.Client.Clients
         /// Ask for a buffer in byte[], that contains the indicated file compressed in a ZIP format 
         /// </summary>
         /// <param name="vag">Contains the info about the file to compress</param>
-        /// <param name="filee">In case of success, on output it contains the compressed data</param>
+        /// <param name="file">In case of success, on output it contains the compressed data</param>
         /// <returns>0 no error, !0 error</returns>
-        public int GetCompressedFile(VagFileRequest vag,ref byte[] filee)
+        public int GetCompressedFile(VagFileRequest vag,ref byte[] file)
         {
             // ret starts at 0, so a success status yields 0 together with the decoded ZIP bytes.
             int ret = 0;
@@ -410,9 +410,9 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     if (httpResponse.IsSuccessStatusCode == true)
                     {
                         string result = httpResponse.Content.ReadAsStringAsync().GetAwaiter().GetResult().Replace("\"", string.Empty);
-                        // filee is assigned only on success; on an error code or exception it
+                        // file is assigned only on success; on an error code or exception it
                         // keeps the caller's value.
-                        filee = System.Convert.FromBase64String(result);
+                        file = System.Convert.FromBase64String(result);
                     }
                     else
                     {

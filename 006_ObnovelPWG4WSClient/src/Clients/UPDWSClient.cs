@@ -113,22 +113,21 @@ namespace Obnovel.PWG4.WS.Client.Clients
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(authRequest), Encoding.UTF8, "application/json");
 
                 // This placeholder is replaced by the real response before it is read.
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/AuthObj", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/AuthObj", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         // Quotes are removed because the success body can arrive as a JSON string.
                         retCode = int.Parse(result.Replace("\"",string.Empty));
                     }
                     else
                     {
-                        var str = x.Content.ReadAsStringAsync().Result;
                         // Error bodies are parsed without removing quotes, so a quoted error code
                         // throws and comes back as -998.
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -320,19 +319,18 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(getUPDLengthSNRequest), Encoding.UTF8, "application/json");
 
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDLengthSNObj", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDLengthSNObj", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         retCode = int.Parse(result.Replace("\"",string.Empty));
                     }
                     else
                     {
-                        var str = x.Content.ReadAsStringAsync().Result;
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -432,19 +430,18 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(updaPackageRequest), Encoding.UTF8, "application/json");
 
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDLengthNSNObj", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDLengthNSNObj", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         retCode = int.Parse(result.Replace("\"", string.Empty));
                     }
                     else
                     {
-                        var str = x.Content.ReadAsStringAsync().Result;
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -543,13 +540,13 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(getUPDFileSNRequest), Encoding.UTF8, "application/json");
 
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDFileSNObj", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDFileSNObj", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         result = result.Replace("\"", string.Empty);
                         file = Convert.FromBase64String(result);
                         retCode = 0;
@@ -557,8 +554,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     else
                     {
                         file = null;
-                        var str = x.Content.ReadAsStringAsync().Result;
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -591,13 +587,13 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(getUPDFileSNRequest), Encoding.UTF8, "application/json");
 
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/get-upd-packages/{startOffset}/{endOffset}", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/get-upd-packages/{startOffset}/{endOffset}", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         result = result.Replace("\"", string.Empty);
                         byte[] auxFile = Convert.FromBase64String(result);
                         // The number of bytes copied is the decoded length, not endOffset -
@@ -611,8 +607,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                         // On failure the caller's whole buffer is dropped, not just this range, so
                         // any chunks already downloaded are lost.
                         file = null;
-                        var str = x.Content.ReadAsStringAsync().Result;
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -718,13 +713,13 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(updaPackageRequest), Encoding.UTF8, "application/json");
 
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDFileNSNObj", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/GetUPDFileNSNObj", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         result = result.Replace("\"", string.Empty);
                         file = Convert.FromBase64String(result);
                         retCode = 0;
@@ -732,8 +727,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     else
                     {
                         file = null;
-                        var str = x.Content.ReadAsStringAsync().Result;
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -765,13 +759,13 @@ namespace Obnovel.PWG4.WS.Client.Clients
 
                 StringContent httpContent = new StringContent(JsonConvert.SerializeObject(updaPackageRequest), Encoding.UTF8, "application/json");
 
-                HttpResponseMessage x = new HttpResponseMessage();
+                HttpResponseMessage response = new HttpResponseMessage();
                 try
                 {
-                    x = this.PerformPostReq($"{m_serverURL}/UPD/get-upd-packages-nsn/{startOffset}/{endOffset}", client, httpContent);
-                    if (x.IsSuccessStatusCode)
+                    response = this.PerformPostReq($"{m_serverURL}/UPD/get-upd-packages-nsn/{startOffset}/{endOffset}", client, httpContent);
+                    if (response.IsSuccessStatusCode)
                     {
-                        string result = x.Content.ReadAsStringAsync().Result;
+                        string result = response.Content.ReadAsStringAsync().Result;
                         result = result.Replace("\"", string.Empty);
                         byte[] aux_file = Convert.FromBase64String(result);
                         Array.Copy(aux_file, 0, file, startOffset, aux_file.Length);
@@ -780,8 +774,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     else
                     {
                         file = null;
-                        var str = x.Content.ReadAsStringAsync().Result;
-                        retCode = int.Parse(str);
+                        retCode = int.Parse(response.Content.ReadAsStringAsync().Result);
                     }
                 }
                 catch (Exception e)
@@ -907,16 +900,16 @@ namespace Obnovel.PWG4.WS.Client.Clients
                     if ((!string.IsNullOrEmpty(line)) && (!line.StartsWith("#")))
                     {
                         s_UPDFILEINFO file_info;
-                        string[] str = line.Split(';');
+                        string[] fields = line.Split(';');
 
-                        if (str.Length >= 2)
+                        if (fields.Length >= 2)
                         {
                             // The channel tag is matched case-sensitively. A release line needs
                             // three fields, so a two-field one throws and fails the whole parse.
-                            if (str[0].Equals("PROD") || str[0].Equals("DEV") || str[0].Equals("RC") || str[0].Equals("ALPHA") || str[0].Equals("BETA"))
+                            if (fields[0].Equals("PROD") || fields[0].Equals("DEV") || fields[0].Equals("RC") || fields[0].Equals("ALPHA") || fields[0].Equals("BETA"))
                             {
-                                info_file.Prod = str[1];
-                                info_file.Version = str[2];
+                                info_file.Prod = fields[1];
+                                info_file.Version = fields[2];
                             }
                             else
                             {
@@ -925,7 +918,7 @@ namespace Obnovel.PWG4.WS.Client.Clients
                                 // CRC32 is hex.
                                 file_info = new s_UPDFILEINFO
                                 {
-                                    Type = str[0]
+                                    Type = fields[0]
                                 };
                                 // If no release line came first, Prod is null and this throws,
                                 // which discards the whole manifest.
@@ -933,21 +926,21 @@ namespace Obnovel.PWG4.WS.Client.Clients
                                 {
                                     // For SP_ products the second field is Lang\FileName. Only the
                                     // first two parts are kept, and a missing backslash throws.
-                                    file_info.Lang = str[1].Split('\\')[0];
-                                    file_info.PathFileName = str[1].Split('\\')[1];
+                                    file_info.Lang = fields[1].Split('\\')[0];
+                                    file_info.PathFileName = fields[1].Split('\\')[1];
                                 }
                                 else
                                 {
-                                    file_info.PathFileName = str[1];
+                                    file_info.PathFileName = fields[1];
                                 }
 
-                                file_info.MD5 = str[2];
-                                file_info.Size = Convert.ToInt32(str[3].Trim(), 10);
+                                file_info.MD5 = fields[2];
+                                file_info.Size = Convert.ToInt32(fields[3].Trim(), 10);
                                 // Update starts out false; whatever consumes FilesList decides
                                 // later which entries to update.
                                 file_info.Update = false;
-                                // Convert.ToUInt32 with base 16 does not accept the prefix "0x".
-                                file_info.CRC32 = Convert.ToUInt32(str[4].Trim(), 16);
+                                // Convert.ToUInt32 with base 16 also accepts the prefix "0x".
+                                file_info.CRC32 = Convert.ToUInt32(fields[4].Trim(), 16);
 
                                 info_file.FilesList.Add(file_info);
                             }

@@ -11,10 +11,10 @@ namespace Obnovel.PWG4.WS.Client.Objects
         /// <summary>
         /// Name is used as a multipart part name and file name. Data is the raw bytes.
         /// </summary>
-        public FileToUpload(string n, byte[] d)
+        public FileToUpload(string name, byte[] data)
         {
-            Name = n;
-            Data = d;
+            Name = name;
+            Data = data;
         }
 
     }

@@ -140,9 +140,9 @@ namespace Alien.Tests.WebService
                 Assert.Equal(-998, Uploading(new FileWSClient(broken.Url.TrimEnd('/')), ("signFile", Signature)).SendChecksumFile(Serial, "g4"));
 
             VRFileObject vr = null;
-            Assert.Equal(WsStandIn.NotFound, files.GetVRFileeData(new GetVRFileRequest { sn = Serial, signFile = Sign() }, ref vr));
+            Assert.Equal(WsStandIn.NotFound, files.GetVRFileData(new GetVRFileRequest { sn = Serial, signFile = Sign() }, ref vr));
             m_ws.State.Write(new byte[] { 0x56, 0x52 }, "vr", Serial + ".bin");
-            Assert.Equal(0, files.GetVRFileeData(new GetVRFileRequest { sn = Serial, signFile = Sign() }, ref vr));
+            Assert.Equal(0, files.GetVRFileData(new GetVRFileRequest { sn = Serial, signFile = Sign() }, ref vr));
             Assert.Equal(new byte[] { 0x56, 0x52 }, vr.Data);
             vr = null;
             Assert.Equal(0, Uploading(new FileWSClient(m_ws.Url), ("signFile", Signature)).GetVRFile(Serial, ref vr));
