@@ -37,7 +37,7 @@ namespace Obnovel.Libraries.Utility.Data {
         /// <summary>
         /// With 3 misses and 1 hit the ratio is 3 / (3 + 1) = 0.75. With no misses it is 0.
         /// </summary>
-        public float MissRatio { get => MissCount == 0 ? 0 : (float)MissCount / (MissCount + HitCount); }
+        public float MissRatio { get => MissCount == 0 ? 0 : (float)MissCount / ((float)MissCount + HitCount); }
 
         /// <summary>
         /// Only construction and EmptyCache set this; expiry of single records does not.
